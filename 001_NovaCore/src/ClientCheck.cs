@@ -59,7 +59,7 @@ public static class ClientCheck
         }
 
         var paths = manifest.Files
-            .Select(f => SafePath.Resolve(root, f.Path, lexical: false))
+            .Select(f => SafePath.Resolve(root, f.Path, internalPath: false))
             .ToList();
         var expected = manifest.Files
             .Select(f => f.Path)
@@ -68,7 +68,7 @@ public static class ClientCheck
         var result = new ClientCheckResult(manifest.GameExecutable, [], [], []);
 
         // Ищем файлы сверх манифеста. Служебные папки и пользовательские файлы не трогаем.
-        var dataDir = SafePath.Resolve(root, "Data", lexical: false);
+        var dataDir = SafePath.Resolve(root, "Data", internalPath: false);
         if (Directory.Exists(dataDir))
         {
             foreach (var file in Updater.EnumerateFiles(dataDir))
@@ -102,7 +102,7 @@ public static class ClientCheck
         int done = 0;
         void Report(long bytes) => progress?.Report(new Status(
             "РџСЂРѕРІРµСЂРєР° С„Р°Р№Р»РѕРІ РёРіСЂС‹", 0, 0, 0, bytes, total,
-            UpdatePhase.Checking, done, manifest.Files.Count));
+            UpdatePhase.Verifying, done, manifest.Files.Count));
         bool Advance(long size)
         {
             counted += size;

@@ -79,10 +79,10 @@ public sealed class Downloader
 {
     private readonly HttpClient http;
     private readonly Uri baseUri;
-    private readonly IProgress<Status> progress;
+    private readonly IProgress<Status>? progress;
     private readonly PauseGate? pause;
 
-    public Downloader(HttpClient http, Uri baseUri, IProgress<Status> progress, PauseGate? pause = null) { this.http = http; this.baseUri = baseUri; this.progress = progress; this.pause = pause; }
+    public Downloader(HttpClient http, Uri baseUri, IProgress<Status>? progress = null, PauseGate? pause = null) { this.http = http; this.baseUri = baseUri; this.progress = progress; this.pause = pause; }
 
     public async Task Fetch(Blob blob, string destination, CancellationToken ct, Blob? container = null, long containerOffset = 0)
     {

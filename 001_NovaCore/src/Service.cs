@@ -7,6 +7,8 @@ using System.Threading.Channels;
 
 namespace Nova.Core;
 
+public enum UpdatePhase { Idle, Preparing, Verifying, Downloading, Installing, Done }
+
 public sealed record Status(
 	string Text,
 	long Done = 0,

@@ -68,7 +68,7 @@ public sealed partial class Updater:IDisposable
 	public Task<Manifest> ReadRelease(CancellationToken ct)=>Load(ct);
 	private async Task<List<DownloadPlan>> Plan(string root,Manifest release,ClientCheckCache? cache,CancellationToken ct,bool estimate=false)
 	{
-		root=Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));var work=SafePath.Resolve(root,".nova",allowDirectory:true);
+		root=Path.TrimEndingDirectorySeparator(Path.GetFullPath(root));var work=SafePath.Resolve(root,".nova",internalPath:true);
 		var canApplyDelta=File.Exists(xdelta);var plans=new List<DownloadPlan>();
 		foreach(var file in release.Files)
 		{
@@ -149,7 +149,7 @@ public sealed partial class Updater:IDisposable
 	/// A ".part" larger than its blob is not counted as resumable.
 	/// </summary>
 	private static long PartialSize(string work,Blob blob){var part=new FileInfo(SafePath.Resolve(work,blob.Sha256+".part"));return part.Exists && part.Length<=blob.Size ? part.Length : 0;}
-	public async Task<(long transfer,long total)> CheckTransfer(string root,Manifest release,ClientCheckCache? cache,CancellationToken ct)
+	public async Task<(long Done,long Total)> CheckTransfer(string root,Manifest release,ClientCheckCache? cache,CancellationToken ct)
 	{var plans=await Plan(root,release,cache,ct,true);return(plans.Sum(p=>p.Resumed),plans.Sum(p=>p.Size));}
 	private async Task<Manifest> LoadFrom(Uri origin,CancellationToken ct)
 	{using var timeout=CancellationTokenSource.CreateLinkedTokenSource(ct);timeout.CancelAfter(TimeSpan.FromSeconds(45));
@@ -158,6 +158,16 @@ public sealed partial class Updater:IDisposable
 		while((n=await stream.ReadAsync(chunk,timeout.Token))!=0){if(buffer.Length+n>128L<<20)throw new IOException("Манифест слишком большой.");buffer.Write(chunk,0,n);}
 		// The signature is checked over the exact bytes received.
 		return Format.Verify(buffer.ToArray(),key);
+	}
+	/// <summary>
+	/// The release from the update origin; when that fails, from the fallback origin, which then
+	/// serves the objects too. A cancellation by the caller is not retried.
+	/// </summary>
+	private async Task<Manifest> Load(CancellationToken ct)
+	{
+		try{return await LoadFrom(baseUri,ct);}
+		catch(Exception exception) when(fallbackUri is not null && !ct.IsCancellationRequested && exception is HttpRequestException or IOException or OperationCanceledException or InvalidDataException or JsonException or FormatException or System.Security.Cryptography.CryptographicException)
+		{var release=await LoadFrom(fallbackUri,ct);baseUri=fallbackUri;return release;}
 	}
 	private async Task InstallMpq(string root,string work,string target,bool exists,List<MpqMember> expected,List<MpqMember> missing,CancellationToken ct)
 	{
@@ -169,8 +179,8 @@ public sealed partial class Updater:IDisposable
 			// 3L<<30 = 3 GiB of content switches to the large archive format.
 			var large=expected.Sum(member=>member.Content.Size)>=3L<<30;
 			// checked() throws instead of wrapping if the count exceeds uint.
-			using(var archive=exists?MpqArchive.Open(stage,writable:true):MpqArchive.Create(stage,checked((uint)expected.Count+2),large,preserveCapacity:true))
-			{if(exists)archive.Reserve((uint)missing.Count);foreach(var member in missing){ct.ThrowIfCancellationRequested();if(pause is not null)await pause.Wait(ct);archive.Add(member.Path,member.Locale,SafePath.Resolve(work,member.Content.Sha256+".part",allowDirectory:false),true);}}
+			using(var archive=exists?MpqArchive.Open(stage,writable:true):MpqArchive.Create(stage,checked((uint)expected.Count+2),large,withListfile:true))
+			{if(exists)archive.Reserve((uint)missing.Count);foreach(var member in missing){ct.ThrowIfCancellationRequested();if(pause is not null)await pause.Wait(ct);archive.Add(member.Path,member.Locale,SafePath.Resolve(work,member.Content.Sha256+".part",internalPath:false),true);}}
 			// The rebuilt archive must contain every expected member before it may replace the
 			// target.
 			using(var archive=MpqArchive.Open(stage))if((await archive.FindChanges(expected,ct,pause)).Count!=0)throw new IOException("Собранный MPQ не содержит все файлы: "+target);

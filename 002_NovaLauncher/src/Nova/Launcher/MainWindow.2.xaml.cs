@@ -339,7 +339,7 @@ public partial class MainWindow : Window
             var key = config.PublicKeyPem ?? File.ReadAllText(
                 SafePath.Resolve(AppContext.BaseDirectory, config.PublicKeyFile));
             using var updater = new Updater(config.UpdateUrl, key, BundledTools.ExtractXdelta(),
-                manifestPath: config.ManifestPath, fallbackUrl: config.FallbackUrl, pause: pause, forcePartial: true);
+                manifestPath: config.ManifestPath, fallbackUrl: config.FallbackUrl, pause: pause, requireMpqMembers: true);
             var release = await updater.ReadRelease(token);
             var cachePath = CheckCachePath(root);
             ClientCheckCache cache;
@@ -721,7 +721,7 @@ public partial class MainWindow : Window
                 if (s.Total == 0) Log(s.Text);
             });
             using var updater = new Updater(config.UpdateUrl, key, BundledTools.ExtractXdelta(), progress,
-                manifestPath: config.ManifestPath, fallbackUrl: config.FallbackUrl, pause: pause, forcePartial: true);
+                manifestPath: config.ManifestPath, fallbackUrl: config.FallbackUrl, pause: pause, requireMpqMembers: true);
             // Only a readable cache with a file map is passed on. Null lets the updater run
             // without one.
             ClientCheckCache? cache = null;
