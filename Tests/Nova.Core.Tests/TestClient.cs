@@ -34,6 +34,27 @@ sealed class TestClient : IDisposable
 
     public static GameFile Entry(string path, byte[] bytes) => new(path, BlobOf(bytes), []);
 
+    /// <summary>
+    /// An MPQ archive at relative made with MpqArchive, and its members as a release lists them.
+    /// </summary>
+    public List<MpqMember> Mpq(string relative, params (string Path, uint Locale, string Content)[] members)
+    {
+        var path = Path.Combine(Root, relative);
+        Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+        System.IO.File.Delete(path);
+        var listed = new List<MpqMember>();
+        using (var archive = MpqArchive.Create(path, (uint)members.Length + 2))
+            foreach (var (name, locale, content) in members)
+            {
+                var bytes = System.Text.Encoding.UTF8.GetBytes(content);
+                var source = Write(".source/" + Guid.NewGuid().ToString("N"), bytes);
+                archive.Add(name, locale, source);
+                listed.Add(new MpqMember(name, BlobOf(bytes), locale));
+            }
+        Directory.Delete(Path.Combine(Root, ".source"), true);
+        return listed;
+    }
+
     public void Dispose()
     {
         try { Directory.Delete(Root, true); } catch (IOException) { }
