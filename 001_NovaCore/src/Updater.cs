@@ -39,7 +39,7 @@ public sealed partial class Updater:IDisposable
 				// it.
 				highest=Math.Max(highest,Math.Min(done,Math.Max(0,size-1)));
 			}
-			target?.Report(status with{ClientDone=completed+highest,ClientTotal=total,Phase=status.Total>0?UpdatePhase.Verifying:UpdatePhase.Downloading});
+			target?.Report(status with{ClientDone=completed+highest,ClientTotal=total,Phase=status.Total>0?UpdatePhase.Downloading:UpdatePhase.Verifying});
 		}
 	}
 	private readonly HttpClient http;

@@ -16,7 +16,7 @@ public class MpqTests
     /// MpqArchive refuses other processors than x86 and x64; there the MPQ tests expect exactly
     /// that refusal.
     /// </summary>
-    static bool Refused()
+    internal static bool Refused()
     {
         if (RuntimeInformation.ProcessArchitecture is Architecture.X64 or Architecture.X86) return false;
         Assert.Throws<PlatformNotSupportedException>(() => MpqArchive.Open("none.mpq"));
