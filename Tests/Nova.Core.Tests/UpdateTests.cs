@@ -165,4 +165,26 @@ public class UpdateTests(StandInServer server)
         Assert.InRange(reports[^1].TransferTotal!.Value, 1, archive.Length / 2);
         await AssertUpToDate(updater, client.Root);
     }
+
+    [Fact]
+    public async Task PublishedArchiveIsBuiltAndMendedFromItsMembers()
+    {
+        if (MpqTests.Refused()) return;
+        using var published = new TestClient();
+        published.Write("Wow.exe", [1]);
+        published.Mpq("Data/common.MPQ", ("Spell.dbc", 0, "spells"), ("Item.dbc", 0, "items"), ("Item.dbc", 0x419, "предметы"));
+        StandIn.StandIn.Publish(published.Root, server.Folder("published"), TestClient.PrivatePem, null, server.Origin);
+        using var client = new TestClient();
+        using var updater = new Updater(server.Origin + "/published/", TestClient.PublicPem, "", requireMpqMembers: true);
+        var release = await updater.ReadRelease(CancellationToken.None);
+
+        await updater.Update(client.Root, CancellationToken.None, null);
+        Assert.True((await ClientCheck.Run(client.Root, release, null, CancellationToken.None)).IsClean);
+
+        var changed = published.Write("changed", "spells 2"u8.ToArray());
+        using (var archive = MpqArchive.Open(Path.Combine(client.Root, "Data/common.MPQ"), writable: true)) archive.Add("Spell.dbc", 0, changed, replace: true);
+        Assert.False((await ClientCheck.Run(client.Root, release, null, CancellationToken.None)).IsClean);
+        await updater.Update(client.Root, CancellationToken.None, null);
+        Assert.True((await ClientCheck.Run(client.Root, release, null, CancellationToken.None)).IsClean);
+    }
 }

@@ -150,21 +150,42 @@ public static class StandIn
     }
 
     /// <summary>
-    /// Publishes a client folder as a signed release of whole-file objects in root, and writes the
-    /// launcher configuration that points at this server with the matching public key.
+    /// Publishes a client folder as a signed release of whole-file objects in root, each MPQ
+    /// archive with its member list, and writes the launcher configuration that points at this
+    /// server with the matching public key.
     /// </summary>
     public static void Publish(string client, string root, string privateKey, string? configuration, string origin)
     {
         client = Path.GetFullPath(client);
+        var objects = Directory.CreateDirectory(Path.Combine(root, "objects")).FullName;
+        // Each object is stored once, under its SHA-256.
+        Blob Store(string path)
+        {
+            var sha = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(path)));
+            if (!File.Exists(Path.Combine(objects, sha))) File.Copy(path, Path.Combine(objects, sha));
+            return new Blob(sha, new FileInfo(path).Length, "objects/" + sha);
+        }
         var files = new List<GameFile>();
         foreach (var path in Updater.EnumerateFiles(client))
         {
             var relative = Path.GetRelativePath(client, path).Replace('\\', '/');
             if (relative.StartsWith(".nova/", StringComparison.OrdinalIgnoreCase)) continue;
-            var sha = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(path)));
-            Directory.CreateDirectory(Path.Combine(root, "objects"));
-            File.Copy(path, Path.Combine(root, "objects", sha), true);
-            files.Add(new GameFile(relative, new Blob(sha, new FileInfo(path).Length, "objects/" + sha), []));
+            List<MpqMember>? members = null;
+            if (relative.EndsWith(".mpq", StringComparison.OrdinalIgnoreCase))
+            {
+                // The launcher builds a missing archive from its members and mends a changed one.
+                members = [];
+                using var archive = MpqArchive.Open(path);
+                var extracted = Path.Combine(objects, "member.tmp");
+                foreach (var (name, locale, _) in archive.List().Where(entry => !MpqArchive.IsInternal(entry.Path)))
+                {
+                    File.Delete(extracted);
+                    archive.Extract(name, locale, extracted);
+                    members.Add(new MpqMember(name, Store(extracted), locale));
+                }
+                File.Delete(extracted);
+            }
+            files.Add(new GameFile(relative, Store(path), [], members));
         }
         var executable = files.Any(f => f.Path == "Nova.exe") ? "Nova.exe" : "Wow.exe";
         var revision = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
