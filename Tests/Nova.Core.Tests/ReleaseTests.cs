@@ -35,27 +35,18 @@ public class ReleaseTests(StandInServer server)
     [Fact]
     public async Task LauncherSelfUpdateIsVerifiedFetchedAndSwappedIn()
     {
-        var folder = server.Folder("self");
-        var exe = Encoding.ASCII.GetBytes("launcher build 2");
-        var sha = Convert.ToHexStringLower(SHA256.HashData(exe));
-        Directory.CreateDirectory(Path.Combine(folder, "updates/objects"));
-        File.WriteAllBytes(Path.Combine(folder, "updates/objects", sha), exe);
-        Directory.CreateDirectory(Path.Combine(folder, "launcher"));
-        File.WriteAllBytes(Path.Combine(folder, "launcher/release.json"),
-            LauncherReleaseFormat.Sign(new LauncherRelease(1, 2, "1.1.0", new Blob(sha, exe.Length, "updates/objects/" + sha)), TestClient.PrivatePem));
-
-        // As LauncherSelfUpdate.Check and Apply do it.
+        // The launcher release that the stand-in publishes, as LauncherSelfUpdate.Check and Apply take it.
         using var http = new HttpClient();
-        var origin = new Uri(server.Origin + "/self/");
+        var origin = new Uri(server.Origin + "/");
         var release = LauncherReleaseFormat.Verify(await http.GetByteArrayAsync(new Uri(origin, "launcher/release.json")), TestClient.PublicPem);
         using var install = new TestClient();
-        var stage = Path.Combine(install.Root, ".nova-launcher-update", sha + ".exe");
+        var stage = Path.Combine(install.Root, ".nova-launcher-update", release.Full.Sha256 + ".exe");
         await new Downloader(http, origin).Fetch(release.Full, stage, CancellationToken.None);
         var target = install.Write("NovaLauncher.exe", Encoding.ASCII.GetBytes("launcher build 1"));
 
         await Assert.ThrowsAsync<IOException>(() => LauncherInstaller.Replace(stage, target, new string('0', 64)));
         Assert.Equal("launcher build 1", File.ReadAllText(target));
         await LauncherInstaller.Replace(stage, target, release.Full.Sha256);
-        Assert.Equal("launcher build 2", File.ReadAllText(target));
+        Assert.Equal(StandInServer.LauncherBuild, File.ReadAllText(target));
     }
 }

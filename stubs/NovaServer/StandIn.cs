@@ -31,7 +31,9 @@ public static class StandIn
     /// Options (command line or configuration): --urls, --Certificate and --CertificateKey (PEM
     /// files for HTTPS), --Root (the release folder served), --Data (seed, data.json beside the
     /// program by default), and to publish a client folder at start: --Client, --PrivateKey and
-    /// --Configuration (where the launcher configuration for this server is written).
+    /// --Configuration (where the launcher configuration for this server is written); to publish
+    /// a launcher build as the launcher release: --Launcher, --LauncherRevision, --LauncherVersion
+    /// and --PrivateKey.
     /// </summary>
     public static WebApplication Create(string[] args)
     {
@@ -49,9 +51,12 @@ public static class StandIn
         var requests = new ConcurrentDictionary<string, LoginRequest>();
         var sessions = new ConcurrentDictionary<string, Session>();
 
+        string PrivateKey() => File.ReadAllText(settings["PrivateKey"] ?? throw new ArgumentException("--PrivateKey"));
         if (settings["Client"] is { } client)
-            app.Lifetime.ApplicationStarted.Register(() => Publish(client, root, File.ReadAllText(settings["PrivateKey"] ?? throw new ArgumentException("--PrivateKey")),
-                settings["Configuration"], app.Urls.First()));
+            app.Lifetime.ApplicationStarted.Register(() => Publish(client, root, PrivateKey(), settings["Configuration"], app.Urls.First()));
+        if (settings["Launcher"] is { } launcher)
+            PublishLauncher(launcher, long.Parse(settings["LauncherRevision"] ?? throw new ArgumentException("--LauncherRevision")),
+                settings["LauncherVersion"] ?? throw new ArgumentException("--LauncherVersion"), root, PrivateKey());
 
         // Update host: the release folder with byte ranges, stored bytes as they are.
         app.UseStaticFiles(new StaticFileOptions
@@ -199,6 +204,21 @@ public static class StandIn
             Title = "Nova Launcher (stand-in)", UpdateUrl = origin + "/", PublicKeyFile = "release.pem",
             PublicKeyPem = rsa.ExportSubjectPublicKeyInfoPem(), ApiUrl = origin + "/", SiteOrigin = origin + "/", ManifestPath = "release.json"
         }, Format.Json));
+    }
+
+    /// <summary>
+    /// Publishes a launcher build as the signed launcher release that LauncherSelfUpdate.Check
+    /// reads, its file stored under updates/objects/&lt;sha256&gt;.
+    /// </summary>
+    static void PublishLauncher(string launcher, long revision, string version, string root, string privateKey)
+    {
+        var bytes = File.ReadAllBytes(launcher);
+        var sha = Convert.ToHexStringLower(SHA256.HashData(bytes));
+        Directory.CreateDirectory(Path.Combine(root, "updates/objects"));
+        File.WriteAllBytes(Path.Combine(root, "updates/objects", sha), bytes);
+        Directory.CreateDirectory(Path.Combine(root, "launcher"));
+        File.WriteAllBytes(Path.Combine(root, "launcher/release.json"),
+            LauncherReleaseFormat.Sign(new LauncherRelease(1, revision, version, new Blob(sha, bytes.Length, "updates/objects/" + sha)), privateKey));
     }
 
     const string AccountPage = """
