@@ -162,14 +162,6 @@ public static class StandIn
     public static void Publish(string client, string root, string privateKey, string? configuration, string origin)
     {
         client = Path.GetFullPath(client);
-        var objects = Directory.CreateDirectory(Path.Combine(root, "objects")).FullName;
-        // Each object is stored once, under its SHA-256.
-        Blob Store(string path)
-        {
-            var sha = Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(path)));
-            if (!File.Exists(Path.Combine(objects, sha))) File.Copy(path, Path.Combine(objects, sha));
-            return new Blob(sha, new FileInfo(path).Length, "objects/" + sha);
-        }
         var files = new List<GameFile>();
         foreach (var path in Updater.EnumerateFiles(client))
         {
@@ -179,18 +171,19 @@ public static class StandIn
             if (relative.EndsWith(".mpq", StringComparison.OrdinalIgnoreCase))
             {
                 // The launcher builds a missing archive from its members and mends a changed one.
+                // List leaves out the archive's own internal files.
                 members = [];
                 using var archive = MpqArchive.Open(path);
-                var extracted = Path.Combine(objects, "member.tmp");
-                foreach (var (name, locale, _) in archive.List().Where(entry => !MpqArchive.IsInternal(entry.Path)))
+                var extracted = Path.GetTempFileName();
+                foreach (var (name, locale, _) in archive.List())
                 {
                     File.Delete(extracted);
                     archive.Extract(name, locale, extracted);
-                    members.Add(new MpqMember(name, Store(extracted), locale));
+                    members.Add(new MpqMember(name, Store(extracted, root, "objects"), locale));
                 }
                 File.Delete(extracted);
             }
-            files.Add(new GameFile(relative, Store(path), [], members));
+            files.Add(new GameFile(relative, Store(path, root, "objects"), [], members));
         }
         var executable = files.Any(f => f.Path == "Nova.exe") ? "Nova.exe" : "Wow.exe";
         var revision = DateTimeOffset.UtcNow.ToUnixTimeSeconds();
@@ -212,13 +205,19 @@ public static class StandIn
     /// </summary>
     static void PublishLauncher(string launcher, long revision, string version, string root, string privateKey)
     {
-        var bytes = File.ReadAllBytes(launcher);
-        var sha = Convert.ToHexStringLower(SHA256.HashData(bytes));
-        Directory.CreateDirectory(Path.Combine(root, "updates/objects"));
-        File.WriteAllBytes(Path.Combine(root, "updates/objects", sha), bytes);
+        var full = Store(launcher, root, "updates/objects");
         Directory.CreateDirectory(Path.Combine(root, "launcher"));
-        File.WriteAllBytes(Path.Combine(root, "launcher/release.json"),
-            LauncherReleaseFormat.Sign(new LauncherRelease(1, revision, version, new Blob(sha, bytes.Length, "updates/objects/" + sha)), privateKey));
+        File.WriteAllBytes(Path.Combine(root, "launcher/release.json"), LauncherReleaseFormat.Sign(new LauncherRelease(1, revision, version, full), privateKey));
+    }
+
+    /// <summary>Stores a file once under root/folder/&lt;sha256&gt;; the blob's address is relative to root.</summary>
+    static Blob Store(string path, string root, string folder)
+    {
+        var bytes = File.ReadAllBytes(path);
+        var sha = Convert.ToHexStringLower(SHA256.HashData(bytes));
+        var target = Path.Combine(Directory.CreateDirectory(Path.Combine(root, folder)).FullName, sha);
+        if (!File.Exists(target)) File.WriteAllBytes(target, bytes);
+        return new Blob(sha, bytes.Length, folder + "/" + sha);
     }
 
     const string AccountPage = """
