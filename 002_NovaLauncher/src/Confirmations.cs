@@ -158,6 +158,8 @@ public sealed class NovaDialogWindow : Window
         // The close glyph maps to the same result as Escape: OK for an OK-only box, No for YesNo,
         // Cancel otherwise.
         close.MouseLeftButtonUp += delegate { Result = CancelResult(button); Close(); };
+        // The press stops here, so the header's DragMove does not swallow the release.
+        close.MouseLeftButtonDown += delegate(object _, MouseButtonEventArgs e) { e.Handled = true; };
         Grid.SetColumn(close, 2);
         header.Children.Add(close);
 

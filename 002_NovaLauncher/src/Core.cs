@@ -89,9 +89,9 @@ namespace NovaLauncher
         public static event Action? RunningChanged;
 
         /// <summary>
-        /// Lookup runs without the lock that the other readers take.
+        /// Lookup takes the same lock as the other readers and the writers.
         /// </summary>
-        public static bool IsInstanceRunning(string id) => !id.IsNullOrEmpty() && RunningProcesses.ContainsKey(id);
+        public static bool IsInstanceRunning(string id) { if (id.IsNullOrEmpty()) return false; lock (RunningProcesses) return RunningProcesses.ContainsKey(id); }
         public static int RunningCount { get { lock (RunningProcesses) return RunningProcesses.Count; } }
 
         /// <summary>兼容旧调用：是否有任意实例在跑</summary>

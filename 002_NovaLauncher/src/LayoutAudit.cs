@@ -229,7 +229,10 @@ namespace NovaLauncher
             // The page is then reported even if a loading marker is still showing.
             for (int i = 0; i < 33; i++)
             {
-                var loading = w.All<TextBlock>().Any(t => { var s = t.Text ?? ""; return s.Contains("搜索中") || s.Contains("加载中") || s.Contains("正在获取"); });
+                // Under another language the markers are the translations of the texts that the
+                // pages show while loading.
+                var loading = w.All<TextBlock>().Any(t => { var s = t.Text ?? ""; return s.Contains("搜索中") || s.Contains("加载中") || s.Contains("正在获取")
+                    || new[] { "搜索中…", "正在获取版本信息…", "正在获取版本列表…", "正在获取加载器版本…" }.Any(m => s.Contains(Services.Loc.T(m))); });
                 if (!loading) return;
                 await Task.Delay(300);
             }

@@ -136,8 +136,10 @@ public static class Ui
     private static bool ContainsEditable(DependencyObject? d)
     {
         // This walks the visual tree upward from the element under the mouse. Any TextBox,
-        // RichTextBox or ComboBox ancestor keeps its own wheel behaviour.
-        for (; d != null; d = System.Windows.Media.VisualTreeHelper.GetParent(d))
+        // RichTextBox or ComboBox ancestor keeps its own wheel behaviour. A content element such as
+        // a Run or Hyperlink has no visual parent, so its logical parent is taken instead.
+        for (; d != null; d = d is System.Windows.Media.Visual or System.Windows.Media.Media3D.Visual3D
+                 ? System.Windows.Media.VisualTreeHelper.GetParent(d) : LogicalTreeHelper.GetParent(d))
             if (d is System.Windows.Controls.TextBox || d is System.Windows.Controls.Primitives.TextBoxBase || d is System.Windows.Controls.ComboBox)
                 return true;
         return false;

@@ -584,6 +584,8 @@ public class DownloadInstallPage : Grid
                 foreach (var r in _loaderRadios) r.IsEnabled = true;
                 if (_loaderCombo != null) _loaderCombo.IsEnabled = true;
                 _title.Text = "安装失败，请重试";
+                // The progress view that showed the error is hidden, so the setup view shows it.
+                lock (_sync) _setupStatus.Text = _error;
             });
             return;
         }

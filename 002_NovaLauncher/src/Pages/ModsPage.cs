@@ -55,6 +55,12 @@ public class ModsPage : Page
     /// dropped, and an install clicked during a search is dropped too.
     /// </summary>
     private bool _busy;
+    /// <summary>
+    /// Set while a search holds _busy. Each fresh search takes the next number, and a search whose
+    /// number is no longer the latest drops its results.
+    /// </summary>
+    private bool _searching;
+    private int _searchGen;
     private readonly DispatcherTimer _debounce;
 
     public ModsPage()
@@ -205,14 +211,16 @@ public class ModsPage : Page
 
     private async Task LoadAsync(bool append = false)
     {
-        // The call returns at once without queuing, so a request that arrives while another is
-        // running is lost rather than run later.
-        if (_busy)
+        // A fresh search replaces a search still running, whose results are then dropped. A page
+        // load, or any search during an install, returns at once without queuing.
+        if (_busy && (append || !_searching))
         {
             // 不重试、直接让位：用户用下拉换了类型 / 连续输入时，丢弃过期请求。
             return;
         }
+        int gen = append ? _searchGen : ++_searchGen;
         _busy = true;
+        _searching = true;
         try
         {
             if (!append)
@@ -238,6 +246,7 @@ public class ModsPage : Page
             var (_, results, total) = await Core.Modrinth.Search(query, _type, limit: 24, offset: _offset);
             Dispatcher.BeginInvoke(new Action(() =>
             {
+                if (gen != _searchGen) return;
                 // Cleared again inside the queued callback so nothing left from an earlier search
                 // mixes into a fresh result set.
                 if (!append) _grid.Children.Clear();
@@ -277,6 +286,7 @@ public class ModsPage : Page
         }
         catch (Exception ex)
         {
+            if (gen != _searchGen) return;
             // The catch runs on the context that called LoadAsync, so it updates the empty area
             // directly without going through the Dispatcher.
             _emptyHost.Children.Clear();
@@ -287,8 +297,8 @@ public class ModsPage : Page
         finally
         {
             // Cleared in finally so a failed search never leaves the page locked against later
-            // searches and installs.
-            _busy = false;
+            // searches and installs. Only the latest search clears them.
+            if (gen == _searchGen) { _busy = false; _searching = false; }
         }
     }
 
@@ -623,7 +633,7 @@ public class ModsPage : Page
                 ?.FirstOrDefault();
 
             // 兜底：过滤版本号/加载器后仍然一个文件都没有，再退一次"完全无过滤"。
-            if (file == null && _type == "mod" && gameVer != null)
+            if (file == null && gameVer != null)
             {
                 (_, versions) = await Core.Modrinth.GetVersions(item.ProjectId);
                 file = versions?.FirstOrDefault()?.Files?.FirstOrDefault();
@@ -661,6 +671,7 @@ public class ModsPage : Page
                 SetStatus($"{msg} {p:P0}", p));
             // A failed pack install keeps its message and shows it as an error at full progress.
             SetStatus(r.Ok ? r.Message + Loc.T(" — 实例列表可查看") : r.Message, 1, !r.Ok);
+            if (!r.Ok) return;
             }
             else
             {
@@ -670,7 +681,7 @@ public class ModsPage : Page
                 SetStatus($"{Loc.T("已安装到 ")}{tempDir}", 1);
             }
 
-            // Reached only after the downloads finished without an exception, and also after a
+            // Reached only after the downloads finished without an exception, and not after a
             // pack install that reported failure.
             MainWindow.Instance?.SetStatus(Loc.T("资源已就绪"), true);
         }

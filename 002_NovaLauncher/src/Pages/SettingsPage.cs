@@ -206,17 +206,6 @@ public class SettingsPage : Page
         ), new Thickness(16));
         AddFilterGroup(panel, importExport);
 
-        // This card repeats the "关于" card built earlier. Both call BuildUpdateRow, and the later
-        // call reassigns _updateNote, _updateBar, _updateBtn and _updateBarFill. Both update
-        // buttons then drive the controls of this second card.
-        var about2 = Ui.Card_(ColumnGroup(
-            Ui.SectionHead("关于", "版本与更新"),
-            VersionClickable(),
-            Ui.Sub("C# WPF · 单文件自包含 · 绿色免安装", 12.5),
-            BuildUpdateRow()
-        ), new Thickness(16));
-        AddFilterGroup(panel, about2);
-
         // 逐个淡入上移，错开时机
         var ridx = 0;
         // Every child is animated, including the search row and the hint elements, not only the

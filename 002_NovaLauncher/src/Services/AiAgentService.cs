@@ -88,6 +88,9 @@ public static class AiAgentService
             // proceeds without asking, so a null here means changes apply unconfirmed.
             var result = await ExecuteToolAsync(call, confirm!, ct);
             result = Cap(result, 8000);
+            // The first turn, with the question and the attached log, joins the history that the
+            // later requests carry.
+            if (i == 0) convo.Add(("user", "用户问题：" + question + (string.IsNullOrEmpty(attachedLog) ? "" : "\n\n日志：\n" + attachedLog)));
             convo.Add(("assistant", reply));
             convo.Add(("user", $"工具 {call.Tool} 返回：\n{result}\n\n请根据结果继续分析；需要更多信息再调用工具，完成后直接给最终答复。"));
             // From the third tool call on (i = 2, 3, 4), the prompt tells the model to stop

@@ -90,7 +90,7 @@ public static class ChunkedDownloader
             for (int c = w; c < chunkCount; c += workers)
             {
                 if (ct.IsCancellationRequested) return;
-                var ok = await FetchChunk(new List<string> { pool[0] },
+                var ok = await FetchChunk(pool,
                                           handle, c, chunkSize, totalSize, ct, onBytes);
                 written[c] = ok;
             }

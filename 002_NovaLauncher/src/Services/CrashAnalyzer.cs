@@ -13,7 +13,7 @@ public static class CrashAnalyzer
     {
         (new Regex(@"ModResolutionException|Mod resolution error|Malformed mod listing|missing .*mod", RegexOptions.IgnoreCase | RegexOptions.Compiled),
          l => new CrashHint("模组依赖问题", Trim(l), "缺失/不兼容模组依赖：按日志提示补充或升级对应模组", true)),
-        (new Regex(@"MixinApplyError|MixinTransformerError|org\..spongepowered\.mixin\..*(error|exception)", RegexOptions.IgnoreCase | RegexOptions.Compiled),
+        (new Regex(@"MixinApplyError|MixinTransformerError|org\.spongepowered\.mixin\..*(error|exception)", RegexOptions.IgnoreCase | RegexOptions.Compiled),
          l => new CrashHint("Mixin 注入失败（模组冲突）", Trim(l), "通常是模组版本与游戏/其他模组冲突，卸载最近新加的模组后重试", true)),
         (new Regex(@"ModParsingException|Failed to parse mod|Unable to load mod", RegexOptions.IgnoreCase | RegexOptions.Compiled),
          l => new CrashHint("无法解析模组", Trim(l), "模组文件损坏或与当前加载器不兼容；把出问题的 jar 改名 .disabled 后重试", true)),
@@ -22,10 +22,9 @@ public static class CrashAnalyzer
         (new Regex(@"fabric-?loader.*(Exception|Error)|net\.fabricmc\.loader\.\S+Exception", RegexOptions.IgnoreCase | RegexOptions.Compiled),
          l => new CrashHint("Fabric 加载器异常", Trim(l), "多与模组冲突有关：移除最近安装的模组，或重装 Loader", true)),
         (new Regex(@"class file version (\d+)", RegexOptions.Compiled),
-         l => { var v = Reg(l, @"class file version (\d+)"); var jv = v switch { "52" => "8", "53" => "9", "55" => "11", "61" => "17", "62" => "18", "63" => "19", "64" => "20", "65" => "21", "66" => "22", "69" => "25", _ => "更高" };
-            // Class file versions missing from this switch (such as 54 or 67) fall through to the
-            // "higher" label rather than to a version number. For example, 61 gives Java 17 and 54
-            // gives the fallback text.
+         l => { var v = Reg(l, @"class file version (\d+)"); var jv = JavaForClassVersion(v);
+            // Class file versions outside 52-69 fall through to the "higher" label rather than to a
+            // version number. For example, 61 gives Java 17 and 54 gives Java 10.
             return new CrashHint("Java 版本不匹配", Trim(l), $"该内容需要 Java {jv}：启动器会自动下载对应版本（设置里可手动指定）", false); }),
         (new Regex(@"NoClassDefFoundError|ClassNotFoundException", RegexOptions.Compiled),
          l => new CrashHint("类缺失 / 文件损坏", Trim(l), $"常见于 jar 不完整：用实例详情里的「版本体检 + 一键修复」重下缺件;{Trim(l)}", false)),
@@ -35,7 +34,7 @@ public static class CrashAnalyzer
          l => new CrashHint("依赖库缺失", Trim(l), "用实例详情里的「版本体检 + 一键修复」批量补齐", false)),
         (new Regex(@"OutOfMemoryError", RegexOptions.Compiled),
          l => new CrashHint("内存不足", Trim(l), "设置里把 Java 内存调大（建议 4096MB+）；光影/大整合包需更多内存", false)),
-        (new Regex(@"GLX?.*error|GLFW error|OpenGL|RenderingException|GetLastError", RegexOptions.IgnoreCase | RegexOptions.Compiled),
+        (new Regex(@"\bGLX?\b.*error|GLFW error|OpenGL|RenderingException|GetLastError", RegexOptions.IgnoreCase | RegexOptions.Compiled),
          l => new CrashHint("显卡驱动 / 渲染问题", Trim(l), "更新显卡驱动；若是开光影后出现，先关闭该光影包", false)),
         (new Regex(@"OpenAL|SoundEngine", RegexOptions.IgnoreCase | RegexOptions.Compiled),
          l => new CrashHint("音频设备问题", Trim(l), "音频引擎初始化失败（多与声卡/蓝牙设备有关），一般不影响游玩", false)),
@@ -153,16 +152,16 @@ public static class CrashAnalyzer
         "67" => "23", "68" => "24", "69" => "25", _ => "更高版本"
     };
 
-    /// <summary>根据当前内存推荐下一档（按 1024 上取整，至少 4096）。</summary>
+    /// <summary>根据当前内存推荐下一档（高于当前的下一个 1024 倍数，至少 4096）。</summary>
     private static string MemoryTip(int current)
     {
         // Allocations of 8192MB or more get different advice, because raising memory further is
         // not the suggested remedy there.
         if (current >= 8 * 1024) return $"当前已分配 {current}MB：关闭光影或降低渲染距离，并确认用的是 64 位 Java 而不是 32 位";
-        // Rounds up to the next multiple of 1024, with a floor of 4096. For example, 5000 gives
-        // (5000+1023)/1024*1024 = 5120, 3000 gives 3072 and is raised to 4096, and zero or a
-        // negative value gives 4096.
-        var n = current <= 0 ? 4096 : Math.Max(4096, (current + 1023) / 1024 * 1024);
+        // Takes the next multiple of 1024 above the current amount, with a floor of 4096. For
+        // example, 5000 gives (5000/1024+1)*1024 = 5120, 4096 gives 5120, 3000 gives 3072 and is
+        // raised to 4096, and zero or a negative value gives 4096.
+        var n = current <= 0 ? 4096 : Math.Max(4096, (current / 1024 + 1) * 1024);
         // The current amount is mentioned only when it is positive, because 0 means the caller
         // passed no value.
         return current > 0 ? $"调大最大内存到 {n}MB（当前 {current}MB，设置 → 内存），光影/大型整合包建议 4096MB 以上" : $"调大最大内存到 {n}MB（设置 → 内存），光影/大型整合包建议 4096MB 以上";

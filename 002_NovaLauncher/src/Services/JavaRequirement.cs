@@ -49,8 +49,8 @@ public static class JavaRequirement
             if (parts.Length > 1 && int.TryParse(parts[1], out var min))
             {
                 if (min >= 21) return 21; // 1.21+
-                // 1.18, 1.19 and 1.20 all map to 17 here.
-                if (min >= 18) return min == 20 ? parts.Length > 4 ? 21 : 17 : 17;
+                // 1.18, 1.19 and 1.20 up to 1.20.4 map to 17; 1.20.5 and 1.20.6 need 21.
+                if (min >= 18) return min == 20 && parts.Length > 2 && int.TryParse(parts[2], out var patch) && patch >= 5 ? 21 : 17;
                 if (min == 17) return 16;
                 return 8;
             }

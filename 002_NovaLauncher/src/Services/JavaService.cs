@@ -379,16 +379,22 @@ public static class JavaService
         catch { }
         if (string.IsNullOrEmpty(url)) { onProgress?.Invoke("Java 下载失败：没有可用的 Windows 构建", 1.0); return null; }
 
-        var tempRoot = Path.GetTempPath();
+        // Staged beside the runtime folder, on its volume, so the final Directory.Move does not
+        // cross drives.
+        var tempRoot = Path.GetDirectoryName(runtimeDir)!;
         // The folder name is "novajava-" plus the first 8 hex digits of a new GUID, so concurrent
         // runs do not collide.
         var tempDir = Path.Combine(tempRoot, "novajava-" + Guid.NewGuid().ToString("N")[..8]);
         Directory.CreateDirectory(tempDir);
         var archive = Path.Combine(tempDir, "temurin" + (url.EndsWith(".zip", StringComparison.OrdinalIgnoreCase) ? ".zip" : ".tar.gz"));
         onProgress?.Invoke($"正在下载 Java {requiredMajor} 运行时…", 0.05);
+        var zipVariant = false;
         var ok = url.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)
             ? await DownloadService.Download(url, archive, ct: ct)
-            : await DownloadService.Download(url.Replace(".tar.gz", ".zip"), archive, ct: ct) || await DownloadService.Download(url, archive.Replace(".tar.gz", ".tar.gz"), ct: ct);
+            : (zipVariant = await DownloadService.Download(url.Replace(".tar.gz", ".zip"), archive.Replace(".tar.gz", ".zip"), ct: ct)) || await DownloadService.Download(url, archive, ct: ct);
+        // The zip variant of a .tar.gz link is extracted as a zip, and the checksum of the .tar.gz
+        // asset does not apply to it.
+        if (zipVariant) { archive = archive.Replace(".tar.gz", ".zip"); checksum = null; }
         if (!ok) { onProgress?.Invoke("Java 下载失败", 1.0); try { Directory.Delete(tempDir, true); } catch { } return null; }
         // Verification happens only when the API supplied a checksum. On a mismatch the archive is
         // discarded before it is extracted.
@@ -404,7 +410,11 @@ public static class JavaService
             var extractDir = Path.Combine(tempDir, "x");
             Directory.CreateDirectory(extractDir);
             if (archive.EndsWith(".zip", StringComparison.OrdinalIgnoreCase)) ZipCompat.ExtractToDirectory(archive, extractDir, true);
-            else await Task.Run(() => System.Formats.Tar.TarFile.ExtractToDirectory(archive, extractDir, true), ct);
+            else await Task.Run(() =>
+            {
+                using var gz = new System.IO.Compression.GZipStream(File.OpenRead(archive), System.IO.Compression.CompressionMode.Decompress);
+                System.Formats.Tar.TarFile.ExtractToDirectory(gz, extractDir, true);
+            }, ct);
             // Archives usually wrap the JDK in a top folder, so the home is found by searching for
             // bin\java.exe rather than assumed.
             var javaHome = FindJavaHome(extractDir, 0);

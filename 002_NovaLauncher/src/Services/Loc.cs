@@ -80,8 +80,8 @@ public static class Loc
             var mainWin = System.Windows.Application.Current?.MainWindow;
             if (mainWin != null) ApplyTree(mainWin);
             // Remembered so a later switch back to zh-CN still walks the tree to put the original
-            // text back; an empty map means nothing was changed.
-            _uiTranslated = Current != "zh-CN" && Map.Count > 0;
+            // text back; with an empty map the login strings or English may still have changed it.
+            _uiTranslated = Current != "zh-CN";
         }
         Changed?.Invoke();
     }
@@ -134,13 +134,15 @@ public static class Loc
 
     private static void VisitText(System.Windows.Controls.TextBlock tb)
     {
-        // TextBlocks built from inlines are left alone, which means the Run loop below never runs.
-        if (tb.Inlines.Count > 0) return;
+        // TextBlocks built from several inlines, or from one that is not a Run, are left alone.
+        // Setting Text makes a single Run, so the Run loop below only sees that one.
+        if (tb.Inlines.Count > 1 || tb.Inlines.FirstInline is not (null or System.Windows.Documents.Run)) return;
         // The first text seen is kept as the original, so every later language is translated from
-        // the source text rather than from a previous translation.
+        // the source text rather than from a previous translation. Text that code set since the
+        // last walk becomes the new original.
         var orig = Originals.GetOrCreateValue(tb);
-        orig.Text ??= tb.Text;
-        tb.Text = Localize(orig.Text!);
+        if (orig.Text is null || tb.Text != orig.Shown) orig.Text = tb.Text;
+        tb.Text = orig.Shown = Localize(orig.Text!);
         foreach (var inline in tb.Inlines)
         {
             if (inline is System.Windows.Documents.Run run)
@@ -155,8 +157,8 @@ public static class Loc
     {
         if (cc.Content is not string s || s.Length == 0) return;
         var orig = Originals.GetOrCreateValue(cc);
-        orig.Content ??= s;
-        cc.Content = Localize(orig.Content);
+        if (orig.Content is null || s != orig.Shown) orig.Content = s;
+        cc.Content = orig.Shown = Localize(orig.Content);
     }
 
     private static string Localize(string original)
@@ -175,6 +177,7 @@ public static class Loc
     {
         public string? Text;    // TextBlock.Text 原文
         public string? Content; // ContentControl.Content 原文
+        public string? Shown;   // the text the last walk set
     }
     /// <summary>
     /// Keys are held weakly, so closed controls can still be collected.

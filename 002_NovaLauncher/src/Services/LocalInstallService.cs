@@ -104,10 +104,12 @@ public static class LocalInstallService
             // that store Windows separators.
             var names = zip.Entries.Select(e => e.FullName.Replace('\\', '/')).ToList();
             // Order matters. Markers are checked from most to least specific, and only exact
-            // root-level names match, so a pack.mcmeta nested inside a folder is not detected.
+            // root-level names match, so a pack.mcmeta nested inside a folder is not detected. A
+            // world's level.dat may also sit in one top folder, which InstallWorld unwraps.
             if (names.Any(n => n.Equals("modrinth.index.json", StringComparison.OrdinalIgnoreCase))) return "modpack";
             if (names.Any(n => n.Equals("manifest.json", StringComparison.OrdinalIgnoreCase))) return "curseforge";
-            if (names.Any(n => n.Equals("level.dat", StringComparison.OrdinalIgnoreCase))) return "world";
+            if (names.Any(n => n.Equals("level.dat", StringComparison.OrdinalIgnoreCase)
+                || n.EndsWith("/level.dat", StringComparison.OrdinalIgnoreCase) && n.IndexOf('/') == n.Length - "/level.dat".Length)) return "world";
             if (names.Any(n => n.StartsWith("shaders/", StringComparison.OrdinalIgnoreCase))) return "shader";
             if (names.Any(n => n.Equals("pack.mcmeta", StringComparison.OrdinalIgnoreCase))) return "resourcepack";
         }

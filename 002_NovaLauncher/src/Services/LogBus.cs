@@ -43,6 +43,7 @@ public static class LogBus
     public const string LaunchStartTag = "[nova-launch-start]";
 
     private static DateTime _lastCrashHint;
+    private static readonly object CrashHintLock = new();
 
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.AggressiveInlining)]
     private static void DetectCrash(string line)
@@ -56,9 +57,13 @@ public static class LogBus
             return;
         var now = DateTime.UtcNow;
         // Crash hints are throttled to one per three seconds, so a burst of matching lines from a
-        // single crash raises only one alert.
-        if (now - _lastCrashHint < TimeSpan.FromSeconds(3)) return;
-        _lastCrashHint = now;
+        // single crash raises only one alert. The check and the set share one lock, so two reader
+        // threads cannot both pass.
+        lock (CrashHintLock)
+        {
+            if (now - _lastCrashHint < TimeSpan.FromSeconds(3)) return;
+            _lastCrashHint = now;
+        }
         NotifyCrash(line);
     }
 

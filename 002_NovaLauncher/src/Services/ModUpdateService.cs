@@ -115,91 +115,96 @@ public static class ModUpdateService
         var backupEntries = new List<ModUpdateBackupEntry>();
 
         int okCount = 0, failCount = 0;
-        for (int i = 0; i < updates.Count; i++)
+        try
         {
-            ct.ThrowIfCancellationRequested();
-            var item = updates[i];
-            progress?.Invoke($"更新 {item.FileName}", (double)i / Math.Max(1, updates.Count));
-
-            string? backup = null;
-            try
+            for (int i = 0; i < updates.Count; i++)
             {
-                // GetFileName strips any folders from the name the server sends, so the new jar
-                // always lands directly in the mods folder.
-                var target = Path.Combine(dir, Path.GetFileName(item.LatestFileName));
-                // When the new file name equals the old one the download overwrites in place, and
-                // the old file must not be deleted afterwards.
-                var samePath = string.Equals(Path.GetFullPath(target), Path.GetFullPath(item.FilePath), StringComparison.OrdinalIgnoreCase);
-                if (File.Exists(item.FilePath))
+                ct.ThrowIfCancellationRequested();
+                var item = updates[i];
+                progress?.Invoke($"更新 {item.FileName}", (double)i / Math.Max(1, updates.Count));
+
+                string? backup = null;
+                try
                 {
-                    try
+                    // GetFileName strips any folders from the name the server sends, so the new jar
+                    // always lands directly in the mods folder.
+                    var target = Path.Combine(dir, Path.GetFileName(item.LatestFileName));
+                    // When the new file name equals the old one the download overwrites in place, and
+                    // the old file must not be deleted afterwards.
+                    var samePath = string.Equals(Path.GetFullPath(target), Path.GetFullPath(item.FilePath), StringComparison.OrdinalIgnoreCase);
+                    if (File.Exists(item.FilePath))
                     {
-                        // A failed backup does not block the update; with backup null no restore
-                        // is tried and no manifest entry is written.
-                        Directory.CreateDirectory(backupDir);
-                        backup = Path.Combine(backupDir, Path.GetFileName(item.FilePath));
-                        File.Copy(item.FilePath, backup, overwrite: true);
-                        backupEntries.Add(new ModUpdateBackupEntry
+                        try
                         {
-                            OldFile = Path.GetFileName(item.FilePath),
-                            NewFile = Path.GetFileName(target),
-                        });
+                            // A failed backup does not block the update; with backup null no restore
+                            // is tried and no manifest entry is written.
+                            Directory.CreateDirectory(backupDir);
+                            backup = Path.Combine(backupDir, Path.GetFileName(item.FilePath));
+                            File.Copy(item.FilePath, backup, overwrite: true);
+                            backupEntries.Add(new ModUpdateBackupEntry
+                            {
+                                OldFile = Path.GetFileName(item.FilePath),
+                                NewFile = Path.GetFileName(target),
+                            });
+                        }
+                        catch { backup = null; }
                     }
-                    catch { backup = null; }
+
+                    var ok = await DownloadService.DownloadVerified(
+                        item.DownloadUrl,
+                        target,
+                        item.Sha1,
+                        ct: ct,
+                        expectedSize: item.Size);
+
+                    if (!ok)
+                    {
+                        // The backup is copied back only if the old file has gone missing, so an old
+                        // file that still exists is never overwritten.
+                        if (backup != null && !File.Exists(item.FilePath))
+                        {
+                            try { File.Copy(backup, item.FilePath, overwrite: true); }
+                            catch { }
+                        }
+                        failCount++;
+                        continue;
+                    }
+
+                    // The old jar is deleted only after the verified download succeeds, so a failed
+                    // update leaves a different-named old version in place.
+                    if (!samePath)
+                    {
+                        try { File.Delete(item.FilePath); } catch { }
+                    }
+                    okCount++;
                 }
-
-                var ok = await DownloadService.DownloadVerified(
-                    item.DownloadUrl,
-                    target,
-                    item.Sha1,
-                    ct: ct,
-                    expectedSize: item.Size);
-
-                if (!ok)
+                catch (OperationCanceledException) { throw; }
+                catch
                 {
-                    // The backup is copied back only if the old file has gone missing, so an old
-                    // file that still exists is never overwritten.
                     if (backup != null && !File.Exists(item.FilePath))
                     {
                         try { File.Copy(backup, item.FilePath, overwrite: true); }
                         catch { }
                     }
                     failCount++;
-                    continue;
                 }
-
-                // The old jar is deleted only after the verified download succeeds, so a failed
-                // update leaves a different-named old version in place.
-                if (!samePath)
-                {
-                    try { File.Delete(item.FilePath); } catch { }
-                }
-                okCount++;
-            }
-            catch (OperationCanceledException) { throw; }
-            catch
-            {
-                if (backup != null && !File.Exists(item.FilePath))
-                {
-                    try { File.Copy(backup, item.FilePath, overwrite: true); }
-                    catch { }
-                }
-                failCount++;
             }
         }
-
-        // The manifest records old-to-new name pairs; without it RestoreLatest cannot tell which
-        // new jar to remove.
-        if (backupEntries.Count > 0)
+        finally
         {
-            try
+            // The manifest records old-to-new name pairs; without it RestoreLatest cannot tell which
+            // new jar to remove. It is written even when the run is cancelled part way.
+            if (backupEntries.Count > 0)
             {
-                Directory.CreateDirectory(backupDir);
-                File.WriteAllText(
-                    Path.Combine(backupDir, "manifest.json"),
-                    JsonSerializer.Serialize(backupEntries, new JsonSerializerOptions { WriteIndented = true }));
+                try
+                {
+                    Directory.CreateDirectory(backupDir);
+                    File.WriteAllText(
+                        Path.Combine(backupDir, "manifest.json"),
+                        JsonSerializer.Serialize(backupEntries, new JsonSerializerOptions { WriteIndented = true }));
+                }
+                catch { }
             }
-            catch { }
         }
 
         progress?.Invoke("更新完成", 1.0);

@@ -33,7 +33,7 @@ public class ModrinthService
         {
             // Only "hits" is deserialized; total_hits is read separately so paging can use the
             // full count rather than the page size.
-            var doc = JsonDocument.Parse(json);
+            using var doc = JsonDocument.Parse(json);
             var hits = doc.RootElement.GetProperty("hits");
             var results = JsonSerializer.Deserialize<List<ModrinthSearchResultItem>>(hits.GetRawText());
             // When total_hits is absent, the count of this page stands in, so callers never get a
@@ -169,7 +169,8 @@ public class ModrinthService
         var instanceFull = Path.GetFullPath(instanceRoot);
         Directory.CreateDirectory(instanceFull);
 
-        foreach (var entry in zip.Entries)
+        // client-overrides entries go last, so they win over the same names under overrides.
+        foreach (var entry in zip.Entries.OrderBy(e => e.FullName.Replace('\\', '/').StartsWith("client-overrides/", StringComparison.OrdinalIgnoreCase)))
         {
             // Backslashes are normalized first so the prefix checks and the trimming below also
             // match archives written with Windows separators.

@@ -254,7 +254,8 @@ public class MsaAccountService
             account.RefreshToken = string.IsNullOrEmpty(token.RefreshToken) ? account.RefreshToken : token.RefreshToken;
             account.ExpiresAt = fresh.ExpiresAt;
             account.Xuid = string.IsNullOrEmpty(fresh.Xuid) ? account.Xuid : fresh.Xuid;
-            account.ClientId = fresh.ClientId;
+            // The account keeps the client it signed in with; fresh.ClientId is the current setting.
+            account.ClientId = legacy ? LegacyClientId : account.ClientId;
             account.AvatarUrl = fresh.AvatarUrl;
             account.LoggedAt = DateTime.Now;
             return true;

@@ -17,8 +17,10 @@ public static class NetworkDiagnosticsService
         // 支持 [IPv6]:25565 / host:25565 / host
         var lastColon = raw.LastIndexOf(':');
         // The colon must not be the first or last character, so ":25565" and "host:" keep the
-        // whole input with the default port.
+        // whole input with the default port. With several colons the port counts only after a
+        // bracketed host, so a plain IPv6 address keeps its last group.
         if (lastColon > 0 && lastColon < raw.Length - 1 &&
+            (raw.IndexOf(':') == lastColon || raw[lastColon - 1] == ']') &&
             int.TryParse(raw[(lastColon + 1)..], out var parsedPort))
         {
             var hostPart = raw[..lastColon].Trim('[', ']');

@@ -154,8 +154,8 @@ public static class ThemeService
         try
         {
             var s = App.Settings;
+            // The adjusted colour is not stored back, so AccentColor stays the base it is made from.
             var hex = EffectiveAccentHex();
-            s.AccentColor = s.ThemeStyle == "custom" ? hex : s.AccentColor;
 
             Ui.ApplyAccent(hex);
 

@@ -66,7 +66,9 @@ public static class VersionResolver
             id.Contains("quilt", StringComparison.OrdinalIgnoreCase))
         {
             loaderName    = "Quilt";
-            loaderVersion = ExtractForgeLikeVersion(id);
+            // Quilt ids hold no "forge-" token; the loader library names the version.
+            loaderVersion = (info.Libraries ?? new List<LibraryInfo>())
+                .FirstOrDefault(l => l.Name.StartsWith("org.quiltmc:quilt-loader:"))?.Name.Split(':')[2] ?? "";
         }
         else if (mainClass.Contains("fabric", StringComparison.OrdinalIgnoreCase))
         {
@@ -169,8 +171,9 @@ public static class VersionResolver
     static string GuessGameVersion(string id)
     {
         // The last "1.x" or "1.x.y" match wins, so "fabric-loader-0.15.1-1.20.4" gives "1.20.4"
-        // rather than an earlier number.
-        var matches = new Regex(@"(1\.\d+(\.\d+)?)").Matches(id);
+        // rather than an earlier number. A match must not start inside another number, so the
+        // "1.0" of "47.1.0" or the "1.1" of "21.1" is not taken.
+        var matches = new Regex(@"(?<![\d.])(1\.\d+(\.\d+)?)").Matches(id);
         if (matches.Count > 0) return matches[^1].Groups[1].Value;
         var m = new Regex(@"\[?^neoforge-?(\d+)\.(\d+)").Match(id);
         // Maps a leading "neoforge-20.4" to "1.20.4"; the first two numbers after the prefix
