@@ -34,6 +34,7 @@ namespace NovaLauncher
             App.UiTestMode = true;
             string originalTheme = App.Settings.ThemeMode;
             string originalLang = App.Settings.Language;
+            bool originalAnimations = App.Settings.EnableAnimations;
             App.Settings.ThemeMode = light ? "light" : "dark";
             App.Settings.EnableAnimations = false;
             var dicts = Application.Current.Resources.MergedDictionaries;
@@ -77,16 +78,17 @@ namespace NovaLauncher
 
             win.Close();
             // The in-memory settings are restored first, and the file on disk is then patched
-            // separately. The audit changed ThemeMode and Language, and they may have been saved
-            // to disk along the way.
+            // separately. The audit changed ThemeMode, Language and EnableAnimations, and they may
+            // have been saved to disk along the way.
             App.Settings.ThemeMode = originalTheme;
             App.Settings.Language = originalLang;
+            App.Settings.EnableAnimations = originalAnimations;
             Services.Loc.Set(originalLang);
 
             // restore persisted settings theme/lang
             try
             {
-                RestoreThemeFields(originalTheme, originalLang);
+                RestoreThemeFields(originalTheme, originalLang, originalAnimations);
             }
             catch { }
 
@@ -94,7 +96,7 @@ namespace NovaLauncher
             Application.Current.Shutdown(0);
         }
 
-        static void RestoreThemeFields(string theme, string lang)
+        static void RestoreThemeFields(string theme, string lang, bool animations)
         {
             string path = Services.SettingsService.SettingsPath;
             // With no settings file there is nothing to restore, and no file is created.
@@ -103,6 +105,10 @@ namespace NovaLauncher
             bool changed = false;
             json = ReplaceJsonStringField(json, "ThemeMode", theme, ref changed);
             json = ReplaceJsonStringField(json, "Language", lang, ref changed);
+            // EnableAnimations is a JSON bool, so it is put back through its own match.
+            var anim = System.Text.RegularExpressions.Regex.Match(json, "\"EnableAnimations\"\\s*:\\s*(?<v>true|false)").Groups["v"];
+            if (anim.Success && anim.Value != (animations ? "true" : "false"))
+            { json = json[..anim.Index] + (animations ? "true" : "false") + json[(anim.Index + anim.Length)..]; changed = true; }
             if (changed) System.IO.File.WriteAllText(path, json);
         }
 

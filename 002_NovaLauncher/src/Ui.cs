@@ -452,7 +452,9 @@ public static class Ui
         var hint = new TextBlock
         {
             Text = placeholder, Foreground = TextSub, Opacity = 0.55, FontSize = 12.5,
-            VerticalAlignment = VerticalAlignment.Center, IsHitTestVisible = false, TextTrimming = TextTrimming.CharacterEllipsis
+            VerticalAlignment = VerticalAlignment.Center, IsHitTestVisible = false, TextTrimming = TextTrimming.CharacterEllipsis,
+            // A box that already holds text starts with the hint hidden.
+            Visibility = box.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed
         };
         // The hint shares the box's cell and is not hit-testable, so clicks pass through it to the
         // TextBox underneath.

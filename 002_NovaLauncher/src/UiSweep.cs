@@ -31,6 +31,7 @@ public static class UiSweep
         App.UiTestMode = true;
         string originalTheme = App.Settings.ThemeMode;
         string originalLang = App.Settings.Language;
+        bool originalAnimations = App.Settings.EnableAnimations;
         App.Settings.ThemeMode = light ? "light" : "dark";
         App.Settings.EnableAnimations = false;
         // 真正切换主题资源（主窗口的 DynamicResource 才会变）
@@ -149,7 +150,8 @@ public static class UiSweep
             CreatedTime = DateTime.Now.AddDays(-30), LastPlayed = DateTime.Now.AddHours(-5), TimePlayed = 7325
         };
         // Path is assigned before CreateDirectory runs, so the instance keeps its path even if
-        // creating the directory throws.
+        // creating the directory throws. A folder that the sweep made is removed after the dialog.
+        bool instExisted = Directory.Exists(Path.Combine(App.Settings.GamePath, "versions", inst.Id));
         try { Directory.CreateDirectory(inst.Path = Path.Combine(App.Settings.GamePath, "versions", inst.Id)); } catch { }
         var dw = new InstanceDetailWindow(inst) { WindowStartupLocation = WindowStartupLocation.Manual, Left = 240, Top = 40, ShowInTaskbar = false, Owner = win };
         dw.Show(); await Task.Delay(1000);
@@ -166,6 +168,7 @@ public static class UiSweep
                 Shot(dw, Path.Combine(dir, "dlg-detail-" + t + ".png"));
             }
         dw.Close();
+        if (!instExisted) try { Directory.Delete(inst.Path, true); } catch { }
         // The temporary folder is removed only after every dialog that lists it has closed.
         try { Directory.Delete(tempDir, true); } catch { }
         win.Close();
@@ -173,18 +176,19 @@ public static class UiSweep
         // 恢复设置
         App.Settings.ThemeMode = originalTheme;
         App.Settings.Language = originalLang;
+        App.Settings.EnableAnimations = originalAnimations;
         Loc.Set(originalLang);
         // A failure while rewriting the file must not stop the shutdown below.
-        try { RestoreThemeFields(originalTheme, originalLang); } catch { }
+        try { RestoreThemeFields(originalTheme, originalLang, originalAnimations); } catch { }
         Application.Current.Shutdown();
     }
 
     /// <summary>
-    /// Writes the original theme and language back into the settings file on disk, because the
-    /// sweep changed them at runtime. Only these two fields are touched; the rest of the file stays
-    /// as the process left it.
+    /// Writes the original theme, language and animations flag back into the settings file on
+    /// disk, because the sweep changed them at runtime. Only these three fields are touched; the
+    /// rest of the file stays as the process left it.
     /// </summary>
-    private static void RestoreThemeFields(string theme, string lang)
+    private static void RestoreThemeFields(string theme, string lang, bool animations)
     {
         string path = SettingsService.SettingsPath;
         if (!File.Exists(path)) return;
@@ -192,6 +196,10 @@ public static class UiSweep
         bool changed = false;
         json = ReplaceJsonStringField(json, "ThemeMode", theme, ref changed);
         json = ReplaceJsonStringField(json, "Language", lang, ref changed);
+        // EnableAnimations is a JSON bool, so it is put back through its own match.
+        var anim = System.Text.RegularExpressions.Regex.Match(json, "\"EnableAnimations\"\\s*:\\s*(?<v>true|false)").Groups["v"];
+        if (anim.Success && anim.Value != (animations ? "true" : "false"))
+        { json = json[..anim.Index] + (animations ? "true" : "false") + json[(anim.Index + anim.Length)..]; changed = true; }
         if (changed) File.WriteAllText(path, json);
     }
 

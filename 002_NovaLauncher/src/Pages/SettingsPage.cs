@@ -632,7 +632,7 @@ public class SettingsPage : Page
         {
             var hex = _accentCustomBox.Text?.Trim() ?? "";
             // A missing "#" is added first, so "3a7bd5" is accepted as "#3a7bd5". Input that still
-            // fails to parse is dropped without any message, and the settings stay as they were.
+            // fails to parse, or a failure to apply it, is reported to the user.
             if (!hex.StartsWith("#")) hex = "#" + hex;
             try
             {
@@ -641,7 +641,7 @@ public class SettingsPage : Page
                 _ = (Color)ColorConverter.ConvertFromString(hex);
                 Apply(hex);
             }
-            catch { }
+            catch (Exception ex) { NovaMessageBox.Show("无法应用该颜色：" + ex.Message, "自定义强调色", icon: MessageBoxImage.Warning); }
         }, size: 12.5);
         apply.Margin = new Thickness(8, 0, 0, 0);
         row.Children.Add(_accentCustomBox);
@@ -1051,9 +1051,9 @@ public class SettingsPage : Page
         var dlg = new OpenFolderDialog();
         if (dlg.ShowDialog() == true)
         {
-            // A folder is added even if it is already in PortableJavaDirs, so choosing it twice
-            // stores a duplicate.
-            Core.Settings.PortableJavaDirs.Add(dlg.FolderName);
+            // A folder already in PortableJavaDirs is not stored a second time.
+            if (!Core.Settings.PortableJavaDirs.Contains(dlg.FolderName, StringComparer.OrdinalIgnoreCase))
+                Core.Settings.PortableJavaDirs.Add(dlg.FolderName);
             Core.SaveAll();
             _ = ReScanPortable(dlg.FolderName);
         }

@@ -28,4 +28,7 @@ public sealed class CrashAiResult
     /// otherwise.
     /// </summary>
     public string SourceText => FromAi ? "平台 AI" : "本地规则";
+
+    /// <summary>A shallow copy, so a cached result can be handed out with its own flags.</summary>
+    public CrashAiResult Copy() => (CrashAiResult)MemberwiseClone();
 }

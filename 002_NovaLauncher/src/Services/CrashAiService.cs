@@ -68,12 +68,13 @@ namespace NovaLauncher.Services
                 var key = KeyOf(text);
                 lock (CacheLock)
                 {
-                    // A cache hit sets FromCache on the shared cached object itself, so every
-                    // later holder of that object sees the flag too.
+                    // A cache hit returns a copy marked FromCache, so the caller that holds the
+                    // fresh result keeps its own flag.
                     if (!force && _last != null && _lastKey == key)
                     {
-                        _last.FromCache = true;
-                        return _last;
+                        var hit = _last.Copy();
+                        hit.FromCache = true;
+                        return hit;
                     }
                 }
 
@@ -100,15 +101,15 @@ namespace NovaLauncher.Services
 
                 result.LogKey = key;
                 result.At = DateTime.Now;
-                // The fixable check must not sink a finished analysis. On any error it simply
-                // reports nothing to fix.
+                // The fixable check must not sink a finished analysis. On any error but a
+                // cancellation it simply reports nothing to fix.
                 try
                 {
                     var (auto, fixable) = await CheckFixableAsync(ct).ConfigureAwait(false);
                     result.AutoFixable = auto;
                     result.FixableCount = fixable;
                 }
-                catch
+                catch when (!ct.IsCancellationRequested)
                 {
                     result.AutoFixable = false;
                     result.FixableCount = 0;
@@ -159,6 +160,7 @@ namespace NovaLauncher.Services
                 var fixable = issues.Where(i => i.AutoFixable && !i.Fixed).Count();
                 return (fixable > 0, fixable);
             }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch
             {
                 return (false, 0);

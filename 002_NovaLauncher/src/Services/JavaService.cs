@@ -238,7 +238,7 @@ public static class JavaService
             {
                 // Vendor keys nest per version, so all subkeys are walked. A subkey that fails to
                 // open is skipped without stopping the rest.
-                try { CollectReg(key.OpenSubKey(sub), found); } catch { }
+                try { using var subKey = key.OpenSubKey(sub); CollectReg(subKey, found); } catch { }
             }
         }
         catch { }

@@ -473,7 +473,8 @@ public class LaunchService
         {
             OnEvent?.Invoke(new LaunchEvent { Type = "info", Text = $"检测到 {jobs.Count} 个损坏/缺失文件，自动修复…" });
             // Progress is reported only after a 5 percent step or near completion, to limit event
-            // traffic.
+            // traffic. The marker starts again from zero for each batch.
+            _lastReported = 0;
             if (!await DownloadService.DownloadBatch(jobs, "修复", (p, file) => { if (p - _lastReported > 0.05 || p >= 0.99) { _lastReported = p; OnEvent?.Invoke(new LaunchEvent { Type = "info", Text = $"修复中 {p:P0} — {file}" }); } }, Core.Settings.UseMirror, ct, 6))
             { OnEvent?.Invoke(new LaunchEvent { Type = "error", Text = "游戏文件自动修复失败（网络原因），请稍后重试或到下载页重装。" }); return false; }
             // Each repaired file is re-verified after download; one missing or mismatching file
@@ -486,6 +487,7 @@ public class LaunchService
         if (assetJobs.Count > 0)
         {
             OnEvent?.Invoke(new LaunchEvent { Type = "info", Text = $"检测到 {assetJobs.Count} 个资源文件缺失/损坏，自动修复中…" });
+            _lastReported = 0;
             if (!await DownloadService.DownloadBatch(assetJobs, "修复资源", (p, file) => { if (p - _lastReported > 0.05 || p >= 0.99) { _lastReported = p; OnEvent?.Invoke(new LaunchEvent { Type = "info", Text = $"修复资源 {p:P0} · {file}" }); } }, Core.Settings.UseMirror, ct, 8))
             { OnEvent?.Invoke(new LaunchEvent { Type = "error", Text = "资源文件修复失败（网络原因），请稍后重试或在下载页重装。" }); return false; }
             foreach (var j in assetJobs)

@@ -543,5 +543,7 @@ public class TerracottaService
         catch { }
         Process = null;
         Port = null;
+        try { if (_workDir != null && Directory.Exists(_workDir)) Directory.Delete(_workDir, recursive: true); } catch { }
+        _workDir = null;
     }
 }

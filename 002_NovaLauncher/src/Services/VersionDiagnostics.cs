@@ -14,32 +14,34 @@ public static class VersionBackupService
     static readonly JsonSerializerOptions JsonOpt = new()
         { WriteIndented = true, PropertyNameCaseInsensitive = true, IncludeFields = true };
 
-    static List<VersionBackupRecord> Load(string gameRoot)
+    static List<VersionBackupRecord>? Load(string gameRoot)
     {
         try
         {
             string p = IndexPath(gameRoot);
             if (!File.Exists(p)) return new();
-            // Any read or parse failure yields an empty list. The next Save then overwrites the
-            // index with only what that caller adds.
+            // A parse failure yields an empty list. The next Save then overwrites the index with
+            // only what that caller adds.
             return JsonSerializer.Deserialize<List<VersionBackupRecord>>(File.ReadAllText(p), JsonOpt) ?? new();
         }
+        // An index that exists but can't be read, e.g. while locked, gives null, so no Save
+        // writes over the records it holds.
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; }
         catch { return new(); }
     }
 
-    static void Save(string gameRoot, List<VersionBackupRecord> list)
+    static bool Save(string gameRoot, List<VersionBackupRecord> list)
     {
-        // Save failures are swallowed. The zip still exists on disk but is not listed, so ListFor
-        // won't show it.
-        try { Directory.CreateDirectory(Path.GetDirectoryName(IndexPath(gameRoot))!); File.WriteAllText(IndexPath(gameRoot), JsonSerializer.Serialize(list, JsonOpt)); }
-        catch { }
+        // A failed write returns false, and Backup then reports the backup as failed.
+        try { Directory.CreateDirectory(Path.GetDirectoryName(IndexPath(gameRoot))!); File.WriteAllText(IndexPath(gameRoot), JsonSerializer.Serialize(list, JsonOpt)); return true; }
+        catch { return false; }
     }
 
     /// <summary>
     /// Records whose zip has been deleted outside the launcher are hidden here, newest first.
     /// </summary>
     public static List<VersionBackupRecord> ListFor(string gameRoot, string instanceId) =>
-        Load(gameRoot).Where(r => r.InstanceId == instanceId && File.Exists(r.ZipPath)).OrderByDescending(r => r.CreatedAt).ToList();
+        (Load(gameRoot) ?? new()).Where(r => r.InstanceId == instanceId && File.Exists(r.ZipPath)).OrderByDescending(r => r.CreatedAt).ToList();
 
     static readonly string[] ExcludedDirs = { "natives", "logs", "crash-reports", "nova-backups", "jigsaw-reports" };
     static readonly string[] ExcludedFiles = { "hs_err_pid.log", "debug.log", "latest.log" };
@@ -76,13 +78,16 @@ public static class VersionBackupService
 
             var r = new VersionBackupRecord { InstanceId = instanceId, ZipPath = zip, Note = note, CreatedAt = DateTime.Now,
                 SizeBytes = new FileInfo(zip).Length };
-            // Reloads the index after the zip is written, so a corrupt or unreadable index.json
-            // starts a fresh list rather than failing the backup.
-            var all = Load(gameRoot); all.Add(r);
+            // Reloads the index after the zip is written, so a corrupt index.json starts a fresh
+            // list rather than failing the backup. One that can't be read, or written below,
+            // fails the backup, and its zip, which no record would list, is removed.
+            var all = Load(gameRoot);
+            if (all == null) { try { File.Delete(zip); } catch { } return ""; }
+            all.Add(r);
             // 只保留最近 5 份
             foreach (var old in all.Where(x => x.InstanceId == instanceId).OrderByDescending(x => x.CreatedAt).Skip(5).ToList())
             { try { File.Delete(old.ZipPath); } catch { } all.Remove(old); }
-            Save(gameRoot, all);
+            if (!Save(gameRoot, all)) { try { File.Delete(zip); } catch { } return ""; }
             return zip;
         }
         catch { return ""; }
@@ -97,11 +102,17 @@ public static class VersionBackupService
             if (!File.Exists(record.ZipPath)) return false;
             string dest = Path.Combine(VersionResolver.VersionsDir(gameRoot), record.InstanceId);
             // 先把现状备走（原地 move 到 nova-trash），再还原
-            if (Directory.Exists(dest)) { string trash = Path.Combine(gameRoot, "nova-trash"); Directory.CreateDirectory(trash); Directory.Move(dest, Path.Combine(trash, "bak-" + record.InstanceId + "-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"))); }
+            string? moved = null;
+            if (Directory.Exists(dest)) { string trash = Path.Combine(gameRoot, "nova-trash"); Directory.CreateDirectory(trash); Directory.Move(dest, moved = Path.Combine(trash, "bak-" + record.InstanceId + "-" + DateTime.Now.ToString("yyyyMMdd-HHmmss"))); }
             Directory.CreateDirectory(dest);
             // Extraction happens into an empty folder, because any existing one was moved away
-            // above.
-            ZipCompat.ExtractToDirectory(record.ZipPath, dest, true);
+            // above. A failed extraction removes the partial folder and moves the old one back.
+            try { ZipCompat.ExtractToDirectory(record.ZipPath, dest, true); }
+            catch
+            {
+                try { Directory.Delete(dest, true); if (moved != null) Directory.Move(moved, dest); } catch { }
+                throw;
+            }
             return true;
         }
         catch { return false; }
