@@ -1,5 +1,5 @@
 /*
- * Stand-in for the Windows StormLib that Nova.Core's MpqArchive (001_NovaCore/src/Mpq.cs) calls.
+ * Stand-in for the Windows StormLib that Nova.Core's MpqArchive (Nova.Core/src/Mpq.cs) calls.
  *
  * It exports just the functions MpqArchive declares, with the interface MpqArchive marshals
  * (UTF-16 paths, a 260-byte name in the find record, Windows error codes), and hands every call
