@@ -1,5 +1,3 @@
-using System;
-
 namespace Nova.Core;
 
 /// <summary>
