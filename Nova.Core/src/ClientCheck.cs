@@ -101,8 +101,8 @@ public static class ClientCheck
         long counted = 0;
         int done = 0;
         void Report(long bytes) => progress?.Report(new Status(
-            "РџСЂРѕРІРµСЂРєР° С„Р°Р№Р»РѕРІ РёРіСЂС‹", 0, 0, 0, bytes, total,
-            UpdatePhase.Verifying, done, manifest.Files.Count));
+            "РџСЂРѕРІРµСЂРєР° С„Р°Р№Р»РѕРІ РёРіСЂС‹", ClientDone: bytes, ClientTotal: total,
+            Phase: UpdatePhase.Verifying, FilesChecked: done, FilesTotal: manifest.Files.Count));
         bool Advance(long size)
         {
             counted += size;
@@ -196,8 +196,8 @@ public static class ClientCheck
                 continue;
             }
 
-            var ticks = info.LastWriteTimeUtc.Ticks;
-            var createdTicksFast = info.CreationTimeUtc.Ticks;
+            var written = info.LastWriteTimeUtc.Ticks;
+            var created = info.CreationTimeUtc.Ticks;
             string actual;
             if (quick)
             {
@@ -215,16 +215,16 @@ public static class ClientCheck
                     // the Verified flag is not consulted.
                     suspect = cachedFile.Sha256 != f.Full.Sha256
                         || cachedFile.Size != info.Length
-                        || cachedFile.Written != ticks
-                        || cachedFile.Created != createdTicksFast;
+                        || cachedFile.Written != written
+                        || cachedFile.Created != created;
                 }
                 else
                 {
                     cache.Files[f.Path] = new CheckedFile(
                         f.Full.Sha256,
                         info.Length,
-                        ticks,
-                        createdTicksFast,
+                        written,
+                        created,
                         Verified: false,
                         MpqContentsVerified: false);
                 }
@@ -286,14 +286,14 @@ public static class ClientCheck
                 if (cache is not null
                     && info.Exists
                     && info.Length == fileCounted
-                    && info.LastWriteTimeUtc.Ticks == ticks
-                    && info.CreationTimeUtc.Ticks == createdTicksFast)
+                    && info.LastWriteTimeUtc.Ticks == written
+                    && info.CreationTimeUtc.Ticks == created)
                 {
                     cache.Files[f.Path] = new CheckedFile(
                         actual,
                         fileCounted,
-                        ticks,
-                        createdTicksFast,
+                        written,
+                        created,
                         Verified: true,
                         MpqContentsVerified: false);
                 }

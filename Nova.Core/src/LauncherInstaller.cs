@@ -1,4 +1,7 @@
 using System.Diagnostics;
+using System.Net;
+using System.Security.Cryptography;
+using System.Text.Json;
 
 namespace Nova.Core;
 
@@ -41,15 +44,15 @@ public static class LauncherReleaseFormat
 
     public static LauncherRelease Verify(byte[] bytes, string publicKey)
     {
-        Envelope envelope = System.Text.Json.JsonSerializer.Deserialize<Envelope>(bytes, Format.Json) ?? throw new InvalidDataException("Нет подписи.");
+        Envelope envelope = JsonSerializer.Deserialize<Envelope>(bytes, Format.Json) ?? throw new InvalidDataException("Нет подписи.");
         byte[] payload = Convert.FromBase64String(envelope.Payload);
-        using System.Security.Cryptography.RSA rsa = System.Security.Cryptography.RSA.Create();
+        using RSA rsa = RSA.Create();
         rsa.ImportFromPem(publicKey.AsSpan());
         // The signature is checked over the raw payload bytes, and only those verified bytes are
         // parsed afterwards.
-        if (!rsa.VerifyData(payload, Convert.FromBase64String(envelope.Signature), System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pss))
+        if (!rsa.VerifyData(payload, Convert.FromBase64String(envelope.Signature), HashAlgorithmName.SHA256, RSASignaturePadding.Pss))
             throw new InvalidDataException("Подпись обновления лаунчера недействительна.");
-        LauncherRelease release = System.Text.Json.JsonSerializer.Deserialize<LauncherRelease>(payload, Format.Json) ?? throw new InvalidDataException("Нет версии.");
+        LauncherRelease release = JsonSerializer.Deserialize<LauncherRelease>(payload, Format.Json) ?? throw new InvalidDataException("Нет версии.");
         Validate(release);
         return release;
     }
@@ -58,10 +61,10 @@ public static class LauncherReleaseFormat
     {
         // Validation comes first, so an invalid release is never signed.
         Validate(release);
-        byte[] payload = System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(release, Format.Json);
-        using System.Security.Cryptography.RSA rsa = System.Security.Cryptography.RSA.Create();
+        byte[] payload = JsonSerializer.SerializeToUtf8Bytes(release, Format.Json);
+        using RSA rsa = RSA.Create();
         rsa.ImportFromPem(privateKey.AsSpan());
-        return System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(new Envelope(Convert.ToBase64String(payload), Convert.ToBase64String(rsa.SignData(payload, System.Security.Cryptography.HashAlgorithmName.SHA256, System.Security.Cryptography.RSASignaturePadding.Pss))), Format.Json);
+        return JsonSerializer.SerializeToUtf8Bytes(new Envelope(Convert.ToBase64String(payload), Convert.ToBase64String(rsa.SignData(payload, HashAlgorithmName.SHA256, RSASignaturePadding.Pss))), Format.Json);
     }
 }
 
@@ -116,14 +119,14 @@ public sealed class Downloader
                     response.EnsureSuccessStatusCode();
                     if (response.Content.Headers.ContentEncoding.Count != 0)
                         throw new IOException("Хостинг изменяет кодирование файлов.");
-                    if (response.StatusCode == System.Net.HttpStatusCode.PartialContent)
+                    if (response.StatusCode == HttpStatusCode.PartialContent)
                     {
                         var range = response.Content.Headers.ContentRange;
                         // A 206 must cover exactly the requested span, and its total length must
                         // be the size of the addressed object.
                         if (range?.From != containerOffset + offset || range.Length != (container?.Size ?? blob.Size) || range.To != containerOffset + blob.Size - 1) throw new IOException("Неверный ответ HTTP Range.");
                     }
-                    else if (response.StatusCode == System.Net.HttpStatusCode.OK && container is null) offset = 0;
+                    else if (response.StatusCode == HttpStatusCode.OK && container is null) offset = 0;
                     else throw new IOException(container is null ? "Ожидался HTTP 200/206." : "Хостинг не отдал запрошенный диапазон MPQ (HTTP 206).");
                     // The body must hold exactly the bytes still missing.
                     if (response.Content.Headers.ContentLength is { } length && length != blob.Size - offset) throw new IOException("Размер ответа не соответствует манифесту.");
@@ -136,7 +139,7 @@ public sealed class Downloader
                     Stopwatch sampleClock = Stopwatch.StartNew();
                     long sampleBytes = offset;
                     double speed = 0;
-                    progress?.Report(new("Загрузка", done, blob.Size, 0, 0, 0, UpdatePhase.Idle, 0, 0, null, null));
+                    progress?.Report(new("Загрузка", done, blob.Size, Phase: UpdatePhase.Idle));
                     while (true) {
                         if (pause is not null) await pause.Wait(ct);
                         using CancellationTokenSource idle = CancellationTokenSource.CreateLinkedTokenSource(ct);
@@ -158,7 +161,7 @@ public sealed class Downloader
                         sampleBytes = done;
                         sampleClock.Restart();
                     }
-                    progress?.Report(new("Загрузка", done, blob.Size, speed, 0, 0, UpdatePhase.Idle, 0, 0, null, null));
+                    progress?.Report(new("Загрузка", done, blob.Size, speed, Phase: UpdatePhase.Idle));
                     }
                     await output.FlushAsync(ct);
                     // The data reaches the disk before hashing, so a verified file does not rest
@@ -166,15 +169,15 @@ public sealed class Downloader
                     output.Flush(true);
                     if (done != blob.Size) throw new IOException("Загрузка прервана.");
                 }
-                else progress?.Report(new("Загрузка", blob.Size, blob.Size, 0, 0, 0, UpdatePhase.Idle, 0, 0, null, null));
-                progress?.Report(new("Проверка SHA-256…", 0, 0, 0, 0, 0, UpdatePhase.Idle, 0, 0, null, null));
+                else progress?.Report(new("Загрузка", blob.Size, blob.Size, Phase: UpdatePhase.Idle));
+                progress?.Report(new("Проверка SHA-256…", Phase: UpdatePhase.Idle));
                 // A mismatched file is deleted so the next attempt does not resume corrupt data.
                 if (await Format.Hash(destination, ct, pause) != blob.Sha256) { File.Delete(destination); throw new IOException("SHA-256 загрузки не совпадает."); }
                 break;
             }
             catch (Exception exception) when ((exception is IOException or HttpRequestException or OperationCanceledException) && !ct.IsCancellationRequested && attempt < 3)
             {
-                progress?.Report(new("Повтор загрузки: " + exception.Message, 0, 0, 0, 0, 0, UpdatePhase.Idle, 0, 0, null, null));
+                progress?.Report(new("Повтор загрузки: " + exception.Message, Phase: UpdatePhase.Idle));
                 // There are four attempts in all, with waits of 1, 2 and 3 seconds. Timeouts are
                 // retried, but cancellation by the caller is not.
                 await Task.Delay(1000 * (attempt + 1), ct);

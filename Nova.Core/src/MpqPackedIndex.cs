@@ -1,5 +1,4 @@
 using System.Buffers.Binary;
-using System.IO;
 using System.Security.Cryptography;
 using System.Text.Json;
 
@@ -56,7 +55,7 @@ public static class MpqPackedIndex
                 // exact.
                 if (offset < 32 || (ulong)offset + packed > archiveSize || packed > int.MaxValue)
                     throw new InvalidDataException("Таблица MPQ указывает за пределы архива.");
-                raw.Add(new((long)offset, (int)packed));
+                raw.Add(new(offset, (int)packed));
             }
         }
         var parts = new List<MpqPackedRange>();
@@ -81,7 +80,7 @@ public static class MpqPackedIndex
             next += range.Size;
         }
         // Covers the tail, so the parts tile the whole archive from 0 with no gaps.
-        AddMetadata((long)archiveSize);
+        AddMetadata(archiveSize);
         return parts;
     }
 

@@ -1,9 +1,5 @@
-using System.Collections.Concurrent;
-using System.IO.Pipes;
-using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Threading.Channels;
 
 namespace Nova.Core;
 
@@ -113,9 +109,9 @@ public static class Format
 			CheckBlob(f.Full);
 			var idx = f.PackedIndex;
 			// A packed index is allowed only on an .mpq with no Members, a Full size of at least
-			// 32, and an index of 2 bytes up to MaxManifestBytes.
+			// 32, and an index of 2 bytes up to MpqPackedIndex.MaxIndexBytes.
 			if (idx != null && (!f.Path.EndsWith(".mpq", StringComparison.OrdinalIgnoreCase) || f.Members != null ||
-			                    f.Full.Size < 32 || idx.Size is < 2 or > MaxManifestBytes))
+			                    f.Full.Size < 32 || idx.Size is < 2 or > MpqPackedIndex.MaxIndexBytes))
 				throw new InvalidDataException("Неверный индекс упакованных записей MPQ.");
 			if (idx != null) CheckBlob(idx);
 			if (f.Members != null)

@@ -1,8 +1,5 @@
 using System.Diagnostics;
-using System.Buffers;
-using System.IO.Compression;
 using System.Net;
-using System.Net.Http;
 using System.Text.Json;
 
 #pragma warning disable CA1031
@@ -80,7 +77,7 @@ public sealed partial class Updater:IDisposable
 				// unverified entry counts only if it already equalled the release hash and the
 				// file either has no packed index or this pass is an estimate. MPQ files with a
 				// member list also need their contents verified.
-				if(cache!=null && string.Equals(cache.Root,root,StringComparison.OrdinalIgnoreCase)&& cache.Files.TryGetValue(file.Path,out var checkedFile) && checkedFile!=null && (file.Members==null || checkedFile.MpqContentsVerified) && (checkedFile.Verified || checkedFile.Sha256==file.Full.Sha256 && file.PackedIndex==null|estimate) && checkedFile.Size==info.Length && checkedFile.Written==info.LastWriteTimeUtc.Ticks && checkedFile.Created==info.CreationTimeUtc.Ticks)hash=checkedFile.Sha256;
+				if(cache!=null && string.Equals(cache.Root,root,StringComparison.OrdinalIgnoreCase)&& cache.Files.TryGetValue(file.Path,out var checkedFile) && checkedFile!=null && (file.Members==null || checkedFile.MpqContentsVerified) && (checkedFile.Verified || checkedFile.Sha256==file.Full.Sha256 && (file.PackedIndex==null || estimate)) && checkedFile.Size==info.Length && checkedFile.Written==info.LastWriteTimeUtc.Ticks && checkedFile.Created==info.CreationTimeUtc.Ticks)hash=checkedFile.Sha256;
 				else if(estimate && (!canApplyDelta || file.Deltas.Count==0) && file.Members==null && info.Length==file.Full.Size && (cache==null || !cache.Files.ContainsKey(file.Path)))hash=file.Full.Sha256;
 				else if((canApplyDelta && file.Deltas.Count>0) || (!estimate && file.Members==null && info.Length==file.Full.Size) || (file.Members!=null && info.Length==file.Full.Size))hash=await Format.Hash(path,ct,pause);
 			}
@@ -154,8 +151,7 @@ public sealed partial class Updater:IDisposable
 	private async Task<Manifest> LoadFrom(Uri origin,CancellationToken ct)
 	{using var timeout=CancellationTokenSource.CreateLinkedTokenSource(ct);timeout.CancelAfter(TimeSpan.FromSeconds(45));
 		using var response=await http.GetAsync(new Uri(origin,manifestPath),HttpCompletionOption.ResponseHeadersRead,timeout.Token);response.EnsureSuccessStatusCode();await using var stream=await response.Content.ReadAsStreamAsync(timeout.Token);using var buffer=new MemoryStream();var chunk=new byte[65536];int n;
-		// The limit is 128L<<20 = 134,217,728 bytes.
-		while((n=await stream.ReadAsync(chunk,timeout.Token))!=0){if(buffer.Length+n>128L<<20)throw new IOException("Манифест слишком большой.");buffer.Write(chunk,0,n);}
+		while((n=await stream.ReadAsync(chunk,timeout.Token))!=0){if(buffer.Length+n>Format.MaxManifestBytes)throw new IOException("Манифест слишком большой.");buffer.Write(chunk,0,n);}
 		// The signature is checked over the exact bytes received.
 		return Format.Verify(buffer.ToArray(),key);
 	}
