@@ -164,11 +164,11 @@ public class ModsPage : Page
         Grid.SetRow(statusRow, 4);
 
         // 进入页面时内容依次柔和上浮
-        int h0 = 0;
+        int row = 0;
         // Staggers the entrance animation by row: the first child starts at 40 ms, the second at
         // 100 ms, the third at 160 ms, and so on.
         foreach (var child in root.Children.OfType<UIElement>())
-            Ui.RiseIn(child, delayMs: 40 + h0++ * 60);
+            Ui.RiseIn(child, delayMs: 40 + row++ * 60);
 
         Content = root;
 

@@ -285,8 +285,7 @@ public class MsaAccountService
         {
             if (!await TryRefreshAsync(account, ct))
                 return (false, "微软登录凭据已失效，请重新登录");
-            var (ok2, code2) = await ProbeProfileAsync(account, ct);
-            ok = ok2; code = code2;
+            (ok, code) = await ProbeProfileAsync(account, ct);
         }
 
         if (!ok)

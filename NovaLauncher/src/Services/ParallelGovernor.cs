@@ -8,23 +8,23 @@ public static class ParallelGovernor
     private const int MinLimit = 1;
     private const int StartLimit = 4;
     private const int MaxLimit = 8;
-    private const int ThrottleCapMinutes = 300;
+    private const int ThrottleCapSeconds = 300;
 
     // 标准库 static 成员 + 实例字段: 无 WaitOne/ThreadSleep, 只做整数运算与时间戳写入。
-    private static readonly ConcurrentDictionary<string, StateX> Hosts =
+    private static readonly ConcurrentDictionary<string, HostState> Hosts =
         new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>每主机当前许可数快照。</summary>
     public static int LimitFor(string url)
     {
-        var s = HostOr(url);
+        var s = StateFor(url);
         // Locking the per-host object keeps reads consistent with the multi-field updates made
         // under the same lock.
         lock (s) { return s.Limit; }
     }
 
     // 每主机独立状态: 一个镜像站限流不影响另一个。纯数据, 无阻塞原语。
-    private class StateX
+    private class HostState
     {
         public int Limit = StartLimit;      // 当前并行许可数
         public int Streak;                  // 连续成功次数
@@ -32,18 +32,18 @@ public static class ParallelGovernor
         public DateTime CooldownUntil;      // UTC 时刻; 默认最小, 未冷却
     }
 
-    private static StateX HostOr(string url)
+    private static HostState StateFor(string url)
     {
         var h = HostOf(url);
         // URLs with no parsable host share one "*" entry, so they all throttle and cool down
         // together.
-        return String.IsNullOrEmpty(h) ? Hosts.GetOrAdd("*", _ => new StateX()) : Hosts.GetOrAdd(h, _ => new StateX());
+        return String.IsNullOrEmpty(h) ? Hosts.GetOrAdd("*", _ => new HostState()) : Hosts.GetOrAdd(h, _ => new HostState());
     }
 
     /// <summary>该主机是否处于冷却 + 还要等多久 (反复限流时指数退避, 上限 5 分钟)。</summary>
     public static bool IsCoolingDown(string url, out double waitSeconds)
     {
-        var s = HostOr(url);
+        var s = StateFor(url);
         lock (s)
         {
             // A negative value means the cooldown has passed. The DateTime.MinValue default always
@@ -57,7 +57,7 @@ public static class ParallelGovernor
 
     public static void ReportSuccess(string url)
     {
-        var s = HostOr(url);
+        var s = StateFor(url);
         lock (s)
         {
             // Any success lifts the cooldown at once, but the throttle count is not reset, so the
@@ -75,7 +75,7 @@ public static class ParallelGovernor
 
     public static void ReportThrottled(string url)
     {
-        var s = HostOr(url);
+        var s = StateFor(url);
         lock (s)
         {
             s.Streak = 0;
@@ -85,10 +85,10 @@ public static class ParallelGovernor
             // Halve on each throttle but keep at least one slot: 8 -> 4 -> 2 -> 1 -> 1.
             s.Limit = Math.Max(MinLimit, s.Limit / 2);
             // 指数退避: 30s / 60s / 2min / 4min, 上限 5 分钟。
-            var minutes = Math.Min(ThrottleCapMinutes, 30 * Math.Pow(2, s.Throttles - 1));
-            // The value is added as seconds: Throttles 1..4 gives 30, 60, 120 and 240 s. Throttles
-            // is capped at 4, so the 300 cap is never reached.
-            s.CooldownUntil = DateTime.UtcNow.AddSeconds(minutes);
+            var seconds = Math.Min(ThrottleCapSeconds, 30 * Math.Pow(2, s.Throttles - 1));
+            // Throttles 1..4 gives 30, 60, 120 and 240 s. Throttles is capped at 4, so the 300 s cap
+            // is never reached.
+            s.CooldownUntil = DateTime.UtcNow.AddSeconds(seconds);
         }
     }
 

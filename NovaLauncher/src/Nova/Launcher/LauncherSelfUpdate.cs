@@ -145,12 +145,12 @@ static class LauncherSelfUpdate
         SafePath.RejectLinks(self);
         var manifestBytes = await File.ReadAllBytesAsync(Path.ChangeExtension(self, ".json"));
         var release = LauncherReleaseFormat.Verify(manifestBytes, PublicKey);
-        // True here means rejection: the helper runs from the staged file, so its own Revision
-        // must equal the signed one, and its name and size must match the signed hash and size.
-        bool approved = release.Revision != Revision || !Path.GetFileNameWithoutExtension(self).Equals(release.Full.Sha256, StringComparison.Ordinal) || new FileInfo(self).Length != release.Full.Size;
+        // The helper runs from the staged file, so its own Revision must equal the signed one,
+        // and its name and size must match the signed hash and size.
+        bool rejected = release.Revision != Revision || !Path.GetFileNameWithoutExtension(self).Equals(release.Full.Sha256, StringComparison.Ordinal) || new FileInfo(self).Length != release.Full.Size;
         // The full hash is computed only after the cheaper name, size and revision checks pass.
-        if (!approved) approved = await Format.Hash(self) != release.Full.Sha256;
-        if (approved) throw new IOException("Обновление лаунчера не прошло проверку.");
+        if (!rejected) rejected = await Format.Hash(self) != release.Full.Sha256;
+        if (rejected) throw new IOException("Обновление лаунчера не прошло проверку.");
 
         // If the parent is still open after 45 seconds, WaitForExitAsync throws and nothing is
         // replaced.

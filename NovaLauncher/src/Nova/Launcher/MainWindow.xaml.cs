@@ -3,10 +3,8 @@ using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
-using System.Net.Http;
 using System.Security.Cryptography;
 using System.Text.Json;
-using System.Text.Json.Serialization;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
@@ -14,7 +12,6 @@ using System.Windows.Media;
 using System.Text;
 using Microsoft.Win32;
 using Nova.Core;
-using Forms = System.Windows.Forms;
 
 namespace Nova.Launcher;
 
