@@ -371,7 +371,7 @@ public static class Ui
         row.Children.Add(accent);
         Grid.SetColumn(head, 1);
         row.Children.Add(head);
-        var right_panel = new DockPanel { LastChildFill = true };
+        var header = new DockPanel { LastChildFill = true };
         var actions = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
         for (int i = 0; i < right.Length; i++)
         {
@@ -384,10 +384,9 @@ public static class Ui
         // row added after them takes the remaining width. That lets the title trim with an
         // ellipsis instead of pushing the actions out.
         DockPanel.SetDock(actions, Dock.Right);
-        right_panel.Children.Add(actions);
-        right_panel.Children.Add(row);
-        var result = new Border { Child = right_panel, Margin = new Thickness(0, 0, 0, 22) };
-        return result;
+        header.Children.Add(actions);
+        header.Children.Add(row);
+        return new Border { Child = header, Margin = new Thickness(0, 0, 0, 22) };
     }
 
     /// <summary>章节头: 标题(14.5/600) + 可选副说明(11.5 muted)。</summary>

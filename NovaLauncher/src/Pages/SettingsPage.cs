@@ -384,7 +384,7 @@ public class SettingsPage : Page
             VerticalAlignment = VerticalAlignment.Center,
             IsSnapToTickEnabled = false,
         };
-        var value_ = new TextBlock { Foreground = Ui.TextSub, FontSize = 11, VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(10, 0, 0, 0), Text = FormatSliderValue(s.Value, max) };
+        var valueText = new TextBlock { Foreground = Ui.TextSub, FontSize = 11, VerticalAlignment = VerticalAlignment.Center, HorizontalAlignment = HorizontalAlignment.Right, Margin = new Thickness(10, 0, 0, 0), Text = FormatSliderValue(s.Value, max) };
         // 节流落盘：拖动时 ValueChanged 频繁触发，停止 300ms 后才写入 settings.json
         var saveTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromMilliseconds(300) };
         saveTimer.Tick += (_, _) => { saveTimer.Stop(); Core.SaveAll(); };
@@ -403,13 +403,13 @@ public class SettingsPage : Page
         // A pending save is flushed when the slider unloads. Without this, leaving the page within
         // 300ms of the last change would lose the value from disk.
         s.Unloaded += (_, __) => { if (saveTimer.IsEnabled) { saveTimer.Stop(); Core.SaveAll(); } };
-        s.ValueChanged += (_, _) => value_.Text = FormatSliderValue(s.Value, max);
+        s.ValueChanged += (_, _) => valueText.Text = FormatSliderValue(s.Value, max);
 
         row.Children.Add(lab);
         Grid.SetColumn(s, 1);
         row.Children.Add(s);
-        Grid.SetColumn(value_, 2);
-        row.Children.Add(value_);
+        Grid.SetColumn(valueText, 2);
+        row.Children.Add(valueText);
         return row;
     }
 

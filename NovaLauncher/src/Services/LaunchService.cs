@@ -443,10 +443,10 @@ public class LaunchService
         }
         // 依赖库：校验并行（快速启动用宽一点的并发），用 SemaphoreSlim 限流，jobs 上锁
         var libGate = new SemaphoreSlim(Core.Settings.FastLaunch ? 8 : 1);
-        var lockub = new List<Task>();
+        var libraryChecks = new List<Task>();
         foreach (var lib in merged.Libraries ?? new List<LibraryInfo>())
         {
-            lockub.Add(Task.Run(async () =>
+            libraryChecks.Add(Task.Run(async () =>
             {
                 await libGate.WaitAsync(ct);
                 try
@@ -460,10 +460,10 @@ public class LaunchService
                 finally { libGate.Release(); }
             }, ct));
         }
-        await Task.WhenAll(lockub);
+        await Task.WhenAll(libraryChecks);
         // 资源索引：缺失或校验失败则加入修复队列
-        var mcRoot = gameRoot; var ms = "assets"; var mv = "indexes"; var on = merged.AssetIndex?.Id ?? merged.Assets ?? "legacy";
-        var assets = Path.Combine(mcRoot, ms, mv, on + ".json");
+        var indexId = merged.AssetIndex?.Id ?? merged.Assets ?? "legacy";
+        var assets = Path.Combine(gameRoot, "assets", "indexes", indexId + ".json");
         if (merged.AssetIndex is { Url: not null } ai && !string.IsNullOrEmpty(ai.Url))
         {
             var idxOk = File.Exists(assets) && (string.IsNullOrEmpty(ai.Sha1) || await FileVerifyCache.VerifyAsync(assets, ai.Sha1, ct));
@@ -508,8 +508,8 @@ public class LaunchService
         var list = new List<(string url, string dest, string? sha1)>();
         try
         {
-            var on = merged.AssetIndex?.Id ?? merged.Assets ?? "legacy";
-            var indexPath = Path.Combine(gameRoot, "assets", "indexes", on + ".json");
+            var indexId = merged.AssetIndex?.Id ?? merged.Assets ?? "legacy";
+            var indexPath = Path.Combine(gameRoot, "assets", "indexes", indexId + ".json");
             if (!File.Exists(indexPath)) return list;
             var idx = JsonSerializer.Deserialize<AssetIndexContent>(File.ReadAllText(indexPath));
             if (idx?.Objects == null) return list;
@@ -664,10 +664,10 @@ public class LaunchService
 
     private string LegacyAssetsPath(LauncherSettings settings, VersionInfo merged)
     {
-        var on = merged.AssetIndex?.Id ?? merged.Assets ?? "";
+        var indexId = merged.AssetIndex?.Id ?? merged.Assets ?? "";
         // Only the "legacy" and "pre-1.6" index ids point game_assets at the virtual/legacy
         // folder; every other id uses the shared assets root.
-        return on == "legacy" || on == "pre-1.6" ? Path.Combine(settings.GamePath, "assets", "virtual", "legacy") : Path.Combine(settings.GamePath, "assets");
+        return indexId == "legacy" || indexId == "pre-1.6" ? Path.Combine(settings.GamePath, "assets", "virtual", "legacy") : Path.Combine(settings.GamePath, "assets");
     }
 
     private static List<string> SplitArgs(string raw)
